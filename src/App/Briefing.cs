@@ -3,7 +3,7 @@ using System.Text;
 using System.Collections.Generic;
 using ChanAlert.Core;
 using ChanAlert.Scan;
-using ChanAlert.Scan.Holdings;
+using static ChanAlert.Scan.Holdings;
 
 namespace ChanAlert.App
 {

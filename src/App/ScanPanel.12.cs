@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using ChanAlert.Core;
-using ChanAlert.Strat;
-using ChanAlert.Tdx;
-using TdxKit;
 
 namespace ChanAlert.App {
     // 缠论「选股」——日线级别主动扫买点

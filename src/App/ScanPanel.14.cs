@@ -5,8 +5,6 @@ using System.Windows.Forms;
 using ChanAlert.Core;
 using ChanAlert.Data;
 using ChanAlert.Scan;
-using ChanAlert.Sector;
-using ChanAlert.Util;
 
 namespace ChanAlert.App
 {

@@ -5,7 +5,6 @@ using System.Text;
 using System.Windows.Forms;
 using ChanAlert.Core;
 using ChanAlert.Data;
-using ChanAlert.Notify;
 using ChanAlert.Scan;
 
 namespace ChanAlert.App

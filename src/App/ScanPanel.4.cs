@@ -4,9 +4,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using ChanAlert.Core;
 using ChanAlert.Data;
-using ChanAlert.Analyze;
-using ChanAlert.Trade;
-using ChanAlert.Tdx;
 using ChanAlert.Scan;
 
 namespace ChanAlert.App

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 using ChanAlert.Data;
-using ChanAlert.Chan;
-using ChanAlert.Alert;
 using ChanAlert.Scan;
 using ChanAlert.Core;
 

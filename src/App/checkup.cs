@@ -6,7 +6,6 @@ using System.Threading;
 using System.Windows.Forms;
 using ChanAlert.Core;
 using ChanAlert.Data;
-using ChanAlert.Notify;
 using ChanAlert.Scan;
 
 namespace ChanAlert.App {

@@ -2,14 +2,6 @@ using System;
 
 namespace ChanAlert.Core
 {
-    public enum SignalKind
-    {
-        Buy1, Buy2, Buy3,
-        Sell1, Sell2, Sell3,
-        BottomDiv, TopDiv,
-        LeiBuy2, LeiSell2,
-    }
-
     public class Signal
     {
         public string Code = "";

@@ -41,7 +41,7 @@ namespace ChanAlert.Data
         /// <summary>&lt;tdxDir&gt;\T0002\blocknew</summary>
         public static string BlockNewDir(string tdxDir)
         {
-            return Path.Combine(tdxDir, @"T0002\blocknew");
+            return Path.Combine(tdxDir, "T0002", "blocknew");
         }
 
         /// <summary>

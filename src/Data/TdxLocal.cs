@@ -33,7 +33,7 @@ namespace ChanAlert.Data
             string mc = marketCode.ToLowerInvariant();
             if (mc.Length < 8) return null;
             string dir = mc.Substring(0, 2);   // 'sh' / 'sz' / 'bj'
-            string path = Path.Combine(Root, "vipdoc\\" + dir + "\\lday\\" + mc + ".day");
+            string path = Path.Combine(Root, "vipdoc", dir, "lday", mc + ".day");
             if (!File.Exists(path)) return null;
             try
             {
