@@ -320,7 +320,7 @@ namespace ChanAlert.App
             try
             {
                 var recs = new List<HistRec>();
-                var dates = ChanAlert.Scan.ScanHistory.Dates();
+                var dates = ChanAlert.Scan.ScanHistory.Dates(); dates.Reverse();
                 for (int i = 0; i < dates.Count && recs.Count < 300; i++)
                 {
                     DateTime d;

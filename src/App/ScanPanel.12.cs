@@ -390,12 +390,12 @@ namespace ChanAlert.App {
                                 for (int ii = 0; ii < res.Points.Count; ii++) {
                                     var p = res.Points[ii];
                                     if (p == null || string.IsNullOrEmpty(p.Code)) continue;
-                                    if (liveCp && TryProcessReactive(p, "CP_" + p.Kind + "_" + p.Code + "_" + p.SignalBar, "选股 " + p.KindLabel, dailyWatchSet.Contains(p.Code.Trim()))) continue;
+                                    if (liveCp && TryProcessReactive(p, "CP_" + p.Kind + "_" + p.Code + "_" + p.SignalTime, "选股 " + p.KindText, dailyWatchSet.Contains(p.Code.Trim()))) continue;
                                     if (dailyWatchSet.Contains(p.Code.Trim())) continue;
                                     PushChanPick(p);
                                 }
                                 UpdateReactiveHeight();
-                                EnsureMenu(_lvCp, new EventHandler(delegate(object s, EventArgs e) { AddSelected(_lvCp); }), new EventHandler(delegate(object s, EventArgs e) { ShowChart(_lvCp); }));
+                                EnsureMenu(_lvCp, new EventHandler(delegate(object s, EventArgs e) { AddSelectedToWatch(_lvCp); }), new EventHandler(delegate(object s, EventArgs e) { OpenChart(_lvCp); }));
                                 EnsureContextMenu(_lvCp);
                                 Sizable(_lvCp);
                                 UnifyRowHeight(_lvCp);

@@ -137,7 +137,7 @@ namespace ChanAlert.App
                         double last = m108[m108.Count - 1];
                         return last > 0 ? last : double.NaN;
                     };
-                    var hits = Ma108Scan.Scan(days, getM108);
+                    var hits = Ma108Scan.Run(days, PostMa108, null, null, 12, true);
                     _ma108All = hits;
                     _ma108At = DateTime.Now;
                     SafeMutate(delegate { RefillMa108(); });
@@ -469,11 +469,11 @@ namespace ChanAlert.App
             {
                 try
                 {
-                    var hits = ChanDipScan.ScanAll(delegate { return stopRef.Stopped; }, PostDip);
+                    var hits = ChanDipScan.Run(PostDip, null, stopRef);
                     _dipAll = hits;
                     SafeMutate(delegate { FillChanDip(hits); });
                     // 扫一次管一天：按日期存盘（当天关软件再开会自动载入）
-                    try { ChanDipScan.SaveDay(DateTime.Today, hits); }
+                    try { ChanDipScan.SaveDay(hits, DateTime.Today); }
                     catch (Exception exSave) { ErrLog.Note("ScanPanel.RunChanDipScan.SaveDay", exSave); }
                     int ok = 0; for (int i = 0; i < hits.Count; i++) { if (hits[i].Ok) ok++; }
                     string extra = "";

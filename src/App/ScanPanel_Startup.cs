@@ -303,7 +303,7 @@ namespace ChanAlert.App
             var th = new Thread(delegate()
             {
                 List<StartupScan.Hit> hits;
-                try { hits = StartupScan.Run(stop); }
+                try { hits = StartupScan.Run(null, null, null, stop); }
                 catch (Exception ex) { ErrLog.Note("StartupScan", ex); hits = null; }
 
                 StartupScan.SaveResult(hits);
@@ -318,18 +318,18 @@ namespace ChanAlert.App
                         if (_btnSuStop != null) _btnSuStop.Enabled = false;
                         if (netFail)
                         {
-                            _lblSuStatus.Text = "【扫描失败】网络断了、或者这批任务没返回任何票 —— 磁盘缓存没有新内容。错误: " + (StartupScan.LastErrorTail == "" ? "未知" : StartupScan.LastErrorTail);
+                            _lblSuStatus.Text = "【扫描失败】网络断了、或者这批任务没返回任何票 —— 磁盘缓存没有新内容。错误: " + (Data.MarketData.LastError == "" ? "未知" : Data.MarketData.LastError);
                             SetTabTitle(_lvSu, "启动监控 (扫描失败)");
-                            Ui.MsgInfo(this, "启动监控扫描失败 —— 网络断了、或者这批任务没返回任何票。\r\n已保留的交接信登记不会被当成「干净没票」。");
+                            MessageBox.Show(this, "启动监控扫描失败 —— 网络断了、或者这批任务没返回任何票。\r\n已保留的交接信登记不会被当成「干净没票」。");
                             return;
                         }
                         _suHits = hits;
                         SetTabTitle(_lvSu, "启动监控 (" + hits.Count + ")");
-                        bool stopped = (stop != null && stop.IsStopped);
+                        bool stopped = (stop != null && stop.Stopped);
                         _lblSuStatus.Text = stopped
-                            ? ("【停止】" + hits.Count + " 只（未扫完）" + (SortIsContact() ? "  按【次日形态总分】从高到低" : "  按【筹码满足度】从高到低") + "   振幅>" + StartupScan.AmpPct + "% 且 量>" + StartupScan.VolMul + "倍")
-                            : (hits.Count + " 只  " + (SortIsContact() ? "按【次日形态总分】从高到低" : "按【筹码满足度】从高到低") + "   振幅>" + StartupScan.AmpPct + "% 且 量>" + StartupScan.VolMul + "倍");
-                        FillStartup(hits, TodayDataReady);   // 同一个判胜负的口径: 数据没到就坚持等, 不放行非交易次全0范围形态
+                            ? ("【停止】" + hits.Count + " 只（未扫完）" + (SortIsContact() ? "  按【次日形态总分】从高到低" : "  按【筹码满足度】从高到低") + "   振幅>" + StartupScan.AmpMin + "% 且 量>" + StartupScan.VolMin + "倍")
+                            : (hits.Count + " 只  " + (SortIsContact() ? "按【次日形态总分】从高到低" : "按【筹码满足度】从高到低") + "   振幅>" + StartupScan.AmpMin + "% 且 量>" + StartupScan.VolMin + "倍");
+                        FillStartup(hits, stopped);   // 同一个判胜负的口径: 数据没到就坚持等, 不放行非交易次全0范围形态
                     }));
                 }
                 catch { _suBusy = false; }

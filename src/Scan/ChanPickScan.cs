@@ -81,7 +81,7 @@ namespace ChanAlert.Scan
         static List<Hit> RunCore(bool wantBuy1, bool wantBuy2, bool wantBuy3, bool wantBottomDiv, bool wantLeiBuy2,
                                     int withinBars, int poolCap, int scope,
                                     List<string> watch, Action<string> log, Action<int, int> progress,
-                                    StopFlag stop)
+                                    StopFlag stop, ChanEngine shared = null)
         {
             var bag = new List<Hit>();
             var pool = new List<string>();
@@ -204,7 +204,7 @@ namespace ChanAlert.Scan
             {
                 ThreadStart run = delegate
                 {
-                    var eng = new ChanEngine();
+                    var eng = shared ?? new ChanEngine();
                     while (true)
                     {
                         if (stop != null && stop.Stopped) return;
@@ -270,6 +270,63 @@ namespace ChanAlert.Scan
                 return ((int)a.Kind).CompareTo((int)b.Kind);
             });
             return bag;
+        }
+
+        // ---------------- 选股页的一次扫描：命中 + 统计 + 提示 ----------------
+        public class Result
+        {
+            public List<Hit> Points = new List<Hit>();
+            public string Warning;          // 跳过了票（日线不足 / 没更新）时的那句提示；没有为 null
+            public int B1, B2, B3;
+            public bool Stopped;
+
+            public string Summary(string scopeText)
+            {
+                int other = Points.Count - B1 - B2 - B3;
+                return (Stopped ? "已停止 · " : "完成 · ") + scopeText + " · 命中 " + Points.Count + " 只"
+                    + "（一买 " + B1 + " / 二买 " + B2 + " / 三买 " + B3 + (other > 0 ? " / 类二买·底背驰 " + other : "") + "）"
+                    + " · 日线 · 只描述结构，不判断该不该买";
+            }
+        }
+
+        public static Result Scan(int scope, string scopeText, List<string> watch, int within,
+                                  bool wantB1, bool wantB2, bool wantB3, bool wantLei2, bool wantDiv,
+                                  ChanEngine eng, StopFlag stop, Action<int, int, string> onProgress)
+        {
+            var res = new Result();
+            string last = "";
+            Action<string> log = delegate(string m)
+            {
+                last = m;
+                if (m != null && m.StartsWith("⚠")) res.Warning = res.Warning == null ? m : res.Warning + " " + m;
+            };
+            Action<int, int> progress = delegate(int d, int t) { if (onProgress != null) onProgress(d, t, last); };
+            using (MarketData.RealtimeScope())
+                res.Points = RunCore(wantB1, wantB2, wantB3, wantDiv, wantLei2, within, 600, scope, watch, log, progress, stop, eng);
+            res.Stopped = stop != null && stop.Stopped;
+            foreach (var h in res.Points)
+            {
+                if (h.Kind == SignalKind.Buy1) res.B1++;
+                else if (h.Kind == SignalKind.Buy2) res.B2++;
+                else if (h.Kind == SignalKind.Buy3) res.B3++;
+            }
+            return res;
+        }
+
+        /// <summary>好上手的排前面：距今近的在前，同一天里现价离信号价近的在前。</summary>
+        public static void SortByEase(List<Hit> points)
+        {
+            if (points == null) return;
+            points.Sort(delegate(Hit a, Hit b)
+            {
+                if (a.BarsAgo != b.BarsAgo) return a.BarsAgo.CompareTo(b.BarsAgo);
+                return Away(a).CompareTo(Away(b));
+            });
+        }
+
+        static double Away(Hit h)
+        {
+            return h.SignalPrice > 0 ? Math.Abs(h.Price - h.SignalPrice) / h.SignalPrice : double.MaxValue;
         }
 
         // =============================================================

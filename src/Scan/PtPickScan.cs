@@ -621,6 +621,17 @@ namespace ChanAlert.Scan
             }
         }
 
+        /// <summary>按钮入口：形态层；勾了过竞价时再过竞价层（一只都不剩就保留形态层的结果）。</summary>
+        public static List<Hit> Run(Action<int, int> progress, StopFlag stop, bool auction)
+        {
+            List<Hit> hits = Run(null, progress, stop);
+            if (!auction || hits == null || hits.Count == 0 || (stop != null && stop.Stopped)) return hits;
+            List<Hit> keep = FilterAuction(hits, null);
+            if (keep == null || keep.Count == 0) return hits;
+            foreach (Hit h in keep) AppendAuctionTip(h);
+            return keep;
+        }
+
         private static List<Hit> RunCore(Action<string> log, Action<int, int> progress, StopFlag stop)
         {
             var result = new List<Hit>();

@@ -962,7 +962,7 @@ namespace ChanAlert.Scan
 
                 Pick p = new Pick();
                 p.Code = it.Code; p.Name = it.Name;
-                p.Kind = targetBoards == 1 ? PickKind.Lian1 : PickKind.Lian2;
+                p.Kind = targetBoards == 1 ? PickKind.Lian1to2 : PickKind.Lian2to3;
                 p.Price = it.Price; p.ChangePct = it.ChangePct; p.Boards = it.Boards;
                 p.FloatCap = it.FloatCap; p.Theme = it.Reason;
                 p.SealText = it.SealText; p.SealTimeText = it.FirstSealText;

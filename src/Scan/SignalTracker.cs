@@ -240,7 +240,7 @@ namespace ChanAlert.Scan
         }
 
         // 拆一行 CSV (支持引号与转义的双引号)
-        private static string[] SplitCsv(string line)
+        internal static string[] SplitCsv(string line)
         {
             List<string> outL = new List<string>();
             StringBuilder sb = new StringBuilder();

@@ -258,5 +258,24 @@ namespace ChanAlert.Scan
             h.Tip = sb.ToString();
             return h;
         }
-    }
+    
+        /// <summary>结果文件：最近一次扫出票的那一轮（代码 / 名称 / 交易日 / 评分 / 次日涨停率）。</summary>
+        public static string ResultPath() { return System.IO.Path.Combine(ChanAlert.App.AppConfig.BaseDir(), "startup_result.tsv"); }
+
+        /// <summary>扫出了票就落盘，并记下「启动监控」跑通过；空结果不覆盖上一份。</summary>
+        public static void SaveResult(List<Hit> hits)
+        {
+            if (hits == null || hits.Count == 0) return;
+            try
+            {
+                var sb = new StringBuilder();
+                foreach (Hit h in hits)
+                    sb.Append(h.Code).Append('\t').Append(h.Name).Append('\t').Append(h.Day.ToString("yyyy-MM-dd"))
+                      .Append('\t').Append(h.Score).Append('\t').Append(h.HistRate.ToString("F1")).Append("\r\n");
+                System.IO.File.WriteAllText(ResultPath(), sb.ToString(), new UTF8Encoding(true));
+                IterSweepStatus.Record("启动监控");
+            }
+            catch (Exception ex) { ErrLog.Note("StartupScan.SaveResult", ex); }
+        }
+}
 }

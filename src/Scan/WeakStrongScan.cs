@@ -144,6 +144,43 @@ namespace ChanAlert.Scan
             return true;
         }
 
+        /// <summary>按钮那一趟的结果：全部命中、是不是盘前口径、候选只数、给状态行的补充说明。</summary>
+        public class JudgeResult
+        {
+            public List<Hit> All = new List<Hit>();
+            public bool PreAuction;
+            public int Candidates = -1;
+            public string HintSuffix = "";
+        }
+
+        /// <summary>本轮判不了（今天还是占位行）的只数。</summary>
+        public static int LastSkippedByHandover;
+        /// <summary>本轮「昨天弱」里昨天收在跌停的只数（自动跳过）；其中近 10 日涨停过的只数。</summary>
+        public static int LastYzDt, LastYzDtWithB;
+
+        /// <summary>
+        /// 「扫描弱转强」按钮的全量判定：组池 → 逐只拉日线 → 判【昨天弱 + 今天高开】。
+        /// 昨天收在跌停的不算弱转强（跌停是没人接，不是走弱），从名单里拿掉并计数。
+        /// </summary>
+        public static JudgeResult JudgeScan(double minGap, bool preAuction)
+        {
+            var res = new JudgeResult { PreAuction = preAuction };
+            string last = "";
+            int total = -1;
+            List<Hit> all = Run(minGap, false, delegate(string m) { last = m; }, delegate(int d, int t) { total = t; }, preAuction);
+            LastSkippedByHandover = PlaceholderSkipped;
+            LastYzDt = 0; LastYzDtWithB = 0;
+            foreach (Hit h in all)
+            {
+                if (h.YClosePct <= -(ZtGene.LimitPct(h.Code) - 0.3)) { LastYzDt++; if (h.Act10 > 0) LastYzDtWithB++; continue; }
+                res.All.Add(h);
+            }
+            res.Candidates = total;
+            if (res.All.Count == 0 && PlaceholderSkipped > 0) res.HintSuffix = "现在还没开盘，今天的K线是占位行，9:25 之后再扫一次就有结果。";
+            else res.HintSuffix = last;
+            return res;
+        }
+
         /// <summary>兼容老调用点（UI 扫描弱转强按钮），按非盘前口径转发。</summary>
         public static List<Hit> Run(double minGap, bool onlyWeakStrong, Action<string> log, Action<int, int> progress)
         {
