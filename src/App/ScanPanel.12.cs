@@ -248,6 +248,7 @@ namespace ChanAlert.App {
                 _pageCp.Controls.Add(_lblCpStat);
                 _pageCp.Controls.Add(_lvCp);
                 _pageCp.Controls.Add(bar);
+                _tabs.TabPages.Add(_pageCp);
 
                 ToolTip tipCp = new ToolTip();
                 tipCp.SetToolTip(_lvCp,
