@@ -16,12 +16,13 @@ namespace StandIn
         /// <summary>起 HTTP（httpPort&gt;0 或 0=找空闲端口；&lt;0 不起）和通达信 7709（同样）。</summary>
         public static void Start(int httpPort, int tdxPort)
         {
-            if (httpPort >= 0) { HttpPort = httpPort == 0 ? FreePort() : httpPort; }
+            if (httpPort >= 0) { HttpPort = httpPort == 0 ? FreePort() : httpPort; Http.Start(HttpPort); }
             if (tdxPort >= 0) { TdxPort = tdxPort == 0 ? FreePort() : tdxPort; StartTdx(TdxPort); }
         }
 
         public static void Stop()
         {
+            Http.Stop();
         }
 
         // 通达信 7709 行情服务器：实现它的文件在这里接上（现在只报一句）。
