@@ -16,8 +16,23 @@ namespace StandIn
         /// <summary>起 HTTP（httpPort&gt;0 或 0=找空闲端口；&lt;0 不起）和通达信 7709（同样）。</summary>
         public static void Start(int httpPort, int tdxPort)
         {
+            AddRoutes();
             if (httpPort >= 0) { HttpPort = httpPort == 0 ? FreePort() : httpPort; Http.Start(HttpPort); }
             if (tdxPort >= 0) { TdxPort = tdxPort == 0 ? FreePort() : tdxPort; StartTdx(TdxPort); }
+        }
+
+        static bool _routed;
+        /// <summary>各端点文件的 Register()；新的端点文件在这里加一行。</summary>
+        static void AddRoutes()
+        {
+            if (_routed) return;
+            _routed = true;
+            QqFeeds.Register();
+            SinaFeeds.Register();
+            EmFeeds.Register();
+            ThsFeeds.Register();
+            Pushes.Register();
+            AiChat.Register();
         }
 
         public static void Stop()

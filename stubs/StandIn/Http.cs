@@ -21,6 +21,15 @@ namespace StandIn
         public long Bytes;
 
         public string Q(string key, string def = "") { string v; return Query.TryGetValue(key, out v) ? v : def; }
+        /// <summary>逗号分隔的代码表：取 ?key=a,b，或写在路径里的 /key=a,b（腾讯 q=、新浪 list= 就这么写）。</summary>
+        public List<string> Codes(string key)
+        {
+            string v = Q(key);
+            if (v.Length == 0 && Path.StartsWith("/" + key + "=")) v = Unescape(Path.Substring(key.Length + 2));
+            var l = new List<string>();
+            foreach (var c in v.Split(',')) if (c.Trim().Length > 0) l.Add(c.Trim());
+            return l;
+        }
         public string Header(string name) { return Ctx == null ? null : Ctx.Request.Headers[name]; }
 
         public void Send(int status, string contentType, byte[] data)

@@ -92,7 +92,7 @@ namespace StandIn
 
         public IEnumerable<Security> Stocks() { foreach (var s in All) if (s.Kind == Kind.Stock) yield return s; }
 
-        /// <summary>认 sh600000 / 600000 / SH600000 / 600000.SH / 1.600000（东财 secid）/ gb_aapl / usAAPL / AAPL / AAPL.OQ / nf_RB0。找不到返回 null。</summary>
+        /// <summary>认 sh600000 / 600000 / SH600000 / 600000.SH / 1.600000、105.AAPL（东财 secid）/ gb_aapl / usAAPL / AAPL / AAPL.OQ / nf_RB0。找不到返回 null。</summary>
         public Security Find(string code)
         {
             if (string.IsNullOrEmpty(code)) return null;
@@ -104,6 +104,7 @@ namespace StandIn
             {
                 string a = k.Substring(0, dot), b = k.Substring(dot + 1);
                 if (a == "1" || a == "0") { if (_byKey.TryGetValue((a == "1" ? "sh" : "sz") + b, out s)) return s; return a == "0" ? Find("bj" + b) : null; }
+                if (a.Length > 0 && a.Trim("0123456789".ToCharArray()).Length == 0) return Find(b);   // 东财 105.AAPL / 113.RB0
                 if (b == "sh" || b == "sz" || b == "bj") return Find(b + a);
                 if (a == "us") return Find(b);
                 return Find(a);

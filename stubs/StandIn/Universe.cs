@@ -116,7 +116,7 @@ namespace StandIn
                         : (pure.StartsWith("300") || pure.StartsWith("301") || pure.StartsWith("688") || pure.StartsWith("689")) ? 0.20 : 0.10;
                     double bp;
                     s.Base = BasePrice.TryGetValue(pure, out bp) ? bp : Math.Round(Math.Exp(Math.Log(3) + r.U() * Math.Log(40)), 2);
-                    double cap = Math.Exp(Math.Log(2e9) + r.U() * Math.Log(100)) * (i < 2 ? 3 : 1);   // 流通市值 20 亿 ~ 2000 亿，行业龙头放大
+                    double cap = Math.Exp(Math.Log(2e9) + r.U() * Math.Log(100)) * (i < 2 ? 3 : 1) * (BasePrice.ContainsKey(pure) ? 10 : 1);   // 流通市值 20 亿 ~ 2000 亿，行业龙头、大盘股放大
                     s.FloatShares = Math.Round(cap / s.Base / 1e4) * 1e4;
                     s.TotalShares = Math.Round(s.FloatShares * (1.05 + 0.5 * r.U()) / 1e4) * 1e4;
                     s.Sigma = (0.016 + 0.014 * r.U()) * (s.LimitPct >= 0.3 ? 1.4 : s.LimitPct >= 0.2 ? 1.2 : 1);
