@@ -64,8 +64,8 @@ namespace StandIn
             }
             if (dir != null)
             {
-                Console.WriteLine("--write-tdx 尚未实现");
-                return 2;
+                Console.WriteLine("通达信目录已写到 " + dir + "（" + TdxFolder.Write(dir) + " 个品种）");
+                if (http < 0 && tdx < 0) return 0;
             }
             if (http < 0 && tdx < 0) { http = 18080; tdx = 7709; }
             Start(http, tdx);

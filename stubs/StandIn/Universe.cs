@@ -116,12 +116,13 @@ namespace StandIn
                         : (pure.StartsWith("300") || pure.StartsWith("301") || pure.StartsWith("688") || pure.StartsWith("689")) ? 0.20 : 0.10;
                     double bp;
                     s.Base = BasePrice.TryGetValue(pure, out bp) ? bp : Math.Round(Math.Exp(Math.Log(3) + r.U() * Math.Log(40)), 2);
-                    double cap = Math.Exp(Math.Log(2e9) + r.U() * Math.Log(100)) * (i < 2 ? 3 : 1) * (BasePrice.ContainsKey(pure) ? 10 : 1);   // 流通市值 20 亿 ~ 2000 亿，行业龙头、大盘股放大
+                    double cap = BasePrice.ContainsKey(pure) ? 3e11 * (1 + 2 * r.U())                          // 大盘股 3000 亿 ~ 9000 亿
+                        : Math.Exp(Math.Log(2e9) + r.U() * Math.Log(100)) * (i < 2 ? 3 : 1);                         // 其余 20 亿 ~ 2000 亿，行业龙头放大
                     s.FloatShares = Math.Round(cap / s.Base / 1e4) * 1e4;
                     s.TotalShares = Math.Round(s.FloatShares * (1.05 + 0.5 * r.U()) / 1e4) * 1e4;
                     s.Sigma = (0.016 + 0.014 * r.U()) * (s.LimitPct >= 0.3 ? 1.4 : s.LimitPct >= 0.2 ? 1.2 : 1);
                     s.Beta = 0.6 + 0.8 * r.U();
-                    s.Turn = (0.004 + 0.03 * r.U() * r.U()) * (s.LimitPct >= 0.2 ? 1.8 : 1);
+                    s.Turn = (0.004 + 0.03 * r.U() * r.U()) * (s.LimitPct >= 0.2 ? 1.8 : 1) * Math.Min(1, 2e9 / s.FloatShares);   // 盘子越大换手越低
                     var cs = new List<string> { hints[(int)(r.U() * hints.Length)] };
                     if (hints.Length > 1 && r.U() < 0.5) { var h2 = hints[(int)(r.U() * hints.Length)]; if (!cs.Contains(h2)) cs.Add(h2); }
                     if (r.U() < 0.2) { var hot = r.U() < 0.5 ? "人工智能" : "机器人"; if (!cs.Contains(hot)) cs.Add(hot); }
@@ -150,6 +151,7 @@ namespace StandIn
                     default: s.Beta = 0.8 + 0.6 * r.U(); s.Sigma = 0.015 + 0.015 * r.U(); s.FloatShares = 3e11 / s.Base * (0.2 + r.U()); s.Turn = 0.008 + 0.01 * r.U(); break;
                 }
                 s.FloatShares = Math.Round(s.FloatShares / 100) * 100;
+                if (s.Kind != Kind.Index) s.Turn *= Math.Min(1, 2e9 / s.FloatShares);
                 s.TotalShares = s.FloatShares;
                 all.Add(s);
             }
