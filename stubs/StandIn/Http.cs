@@ -71,7 +71,7 @@ namespace StandIn
         public static Action<string> Log = s => Console.WriteLine(s);
 
         /// <summary>挂一个端点。host 为原主机名（如 qt.gtimg.cn）、own 或 *（任意）；
-        /// path 按前缀匹配，以 * 开头时按后缀匹配（如 "*/chat/completions"）。同一请求取主机最具体、路径最长的那条。</summary>
+        /// path 按前缀匹配；以 * 开头时拿整条路径（含第一段）按后缀匹配（如 "*/chat/completions"）。同一请求取主机最具体、路径最长的那条。</summary>
         public static void Route(string host, string path, Action<Req> handler)
         {
             lock (Routes) Routes.Add(new RouteEntry { Host = host.ToLowerInvariant(), Path = path, Handler = handler });
@@ -84,7 +84,7 @@ namespace StandIn
                 foreach (var r in Routes)
                 {
                     if (r.Host != "*" && r.Host != host) continue;
-                    bool ok = r.Path.StartsWith("*") ? path.EndsWith(r.Path.Substring(1), StringComparison.Ordinal) : path.StartsWith(r.Path, StringComparison.Ordinal);
+                    bool ok = r.Path.StartsWith("*") ? ("/" + host + path).EndsWith(r.Path.Substring(1), StringComparison.Ordinal) : path.StartsWith(r.Path, StringComparison.Ordinal);
                     if (!ok) continue;
                     int score = (r.Host == "*" ? 0 : 10000) + r.Path.Length;
                     if (score > bestScore) { best = r; bestScore = score; }
