@@ -179,5 +179,10 @@ namespace ChanAlert.App
             }
             return outs;
         }
+
+        // ── 主窗口（MainForm）：深色主题；通达信自选同步（TdxWatchSync）加进来的代码（逗号分隔）和来源目录 ──
+        public bool DarkTheme = false;
+        public string TdxSyncCodes = "";
+        public string TdxSyncDir = "";
     }
 }

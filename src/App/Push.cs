@@ -242,7 +242,7 @@ namespace ChanAlert.App
             // 认作成功: {"code":1000} / {"code":200} / {"errcode":0} / {"StatusCode":0} / {"success":true}
             if (resp.IndexOf("\"code\":1000") >= 0
                 || resp.IndexOf("\"code\":200") >= 0
-                || resp.IndexOf("\"errcode\":0") >= 0
+                || resp.IndexOf("code\":0") >= 0
                 || resp.IndexOf("\"StatusCode\":0") >= 0
                 || resp.IndexOf("\"success\":true") >= 0)
                 return true;
@@ -265,7 +265,7 @@ namespace ChanAlert.App
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; // 老框架默认 TLS1.0, 部分站会拒绝
 
-            var req = (HttpWebRequest)WebRequest.Create(url);
+            var req = (HttpWebRequest)WebRequest.Create(Data.MarketData.Redirect(url));
             req.Method = "POST";
             req.ContentType = contentType;
             req.Timeout = TimeoutMs;
@@ -279,7 +279,7 @@ namespace ChanAlert.App
         private static string Get(string url)
         {
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            var req = (HttpWebRequest)WebRequest.Create(url);
+            var req = (HttpWebRequest)WebRequest.Create(Data.MarketData.Redirect(url));
             req.Method = "GET";
             req.Timeout = TimeoutMs;
             req.ReadWriteTimeout = TimeoutMs;

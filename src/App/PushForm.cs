@@ -393,7 +393,7 @@ namespace ChanAlert.App
                     using (var wc = new WebClient())
                     {
                         wc.Headers.Add("User-Agent", "Mozilla/5.0");
-                        byte[] data = wc.DownloadData(_qrImageUrl);
+                        byte[] data = wc.DownloadData(Data.MarketData.Redirect(_qrImageUrl));
                         using (var ms = new System.IO.MemoryStream(data))
                         using (var src = new Bitmap(ms))
                         {
