@@ -211,7 +211,7 @@ namespace StandIn
         static void Num(BinaryWriter w, int v)
         {
             uint a = (uint)Math.Abs(v);
-            byte b = (byte)((a & 0x3f) | (v < 0 ? 0x40 : 0));
+            byte b = (byte)((a & 0x3f) | (v < 0 ? 0x40u : 0));
             for (a >>= 6; a != 0; a >>= 7) { w.Write((byte)(b | 0x80)); b = (byte)(a & 0x7f); }
             w.Write(b);
         }
