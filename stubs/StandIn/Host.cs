@@ -40,8 +40,8 @@ namespace StandIn
             Http.Stop();
         }
 
-        // 通达信 7709 行情服务器：实现它的文件在这里接上（现在只报一句）。
-        static void StartTdx(int port) { Console.WriteLine("TDX 7709 替身尚未实现，端口 " + port + " 未监听"); }
+        // 通达信 7709 行情服务器（TdxServer.cs）。
+        static void StartTdx(int port) { TdxServer.Start(port); }
 
         public static int FreePort()
         {
