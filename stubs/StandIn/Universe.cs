@@ -95,6 +95,36 @@ namespace StandIn
             Industries = ind.ToArray();
         }
 
+        const int Fillers = 880;
+        const string Syll = "华信达通瑞康泰宏盛恒安新天远金海东鑫隆力锦正博凯中光辰立德源永嘉合润";
+        static readonly string[] Tail = { "科技", "股份", "智能", "电子", "材料", "控股", "实业", "精工" };
+
+        static Security Stock(int seed, string pure, string name, string industry, string[] hints, bool leader)
+        {
+            char c0 = pure[0];
+            string ex = c0 == '6' ? "sh" : (c0 == '4' || c0 == '8') ? "bj" : "sz";
+            var s = new Security { Code = ex + pure, Pure = pure, Name = name, Exchange = ex, Kind = Kind.Stock, Industry = industry };
+            s.IndustryNo = Array.IndexOf(Industries, industry) + 1;
+            s.Seed = Rng.Hash(seed, s.Code);
+            var r = new Rng(s.Seed, 0, 0);
+            s.LimitPct = name.Contains("ST") ? 0.05 : ex == "bj" ? 0.30
+                : (pure.StartsWith("300") || pure.StartsWith("301") || pure.StartsWith("688") || pure.StartsWith("689")) ? 0.20 : 0.10;
+            double bp;
+            s.Base = BasePrice.TryGetValue(pure, out bp) ? bp : Math.Round(Math.Exp(Math.Log(3) + r.U() * Math.Log(40)), 2);
+            double cap = BasePrice.ContainsKey(pure) ? 3e11 * (1 + 2 * r.U())                          // 大盘股 3000 亿 ~ 9000 亿
+                : Math.Exp(Math.Log(2e9) + r.U() * Math.Log(100)) * (leader ? 3 : 1);                         // 其余 20 亿 ~ 2000 亿，行业龙头放大
+            s.FloatShares = Math.Round(cap / s.Base / 1e4) * 1e4;
+            s.TotalShares = Math.Round(s.FloatShares * (1.05 + 0.5 * r.U()) / 1e4) * 1e4;
+            s.Sigma = (0.016 + 0.014 * r.U()) * (s.LimitPct >= 0.3 ? 1.4 : s.LimitPct >= 0.2 ? 1.2 : 1);
+            s.Beta = 0.6 + 0.8 * r.U();
+            s.Turn = (0.004 + 0.03 * r.U() * r.U()) * (s.LimitPct >= 0.2 ? 1.8 : 1) * Math.Min(1, 2e9 / s.FloatShares);   // 盘子越大换手越低
+            var cs = new List<string> { hints[(int)(r.U() * hints.Length)] };
+            if (hints.Length > 1 && r.U() < 0.5) { var h2 = hints[(int)(r.U() * hints.Length)]; if (!cs.Contains(h2)) cs.Add(h2); }
+            if (r.U() < 0.2) { var hot = r.U() < 0.5 ? "人工智能" : "机器人"; if (!cs.Contains(hot)) cs.Add(hot); }
+            s.Concepts = cs.ToArray();
+            return s;
+        }
+
         public static List<Security> Build(int seed)
         {
             var all = new List<Security>();
@@ -104,31 +134,22 @@ namespace StandIn
                 var hints = p[1].Split(',');
                 var items = p[2].Split(' ');
                 for (int i = 0; i < items.Length; i++)
-                {
-                    string pure = items[i].Substring(0, 6), name = items[i].Substring(6);
-                    char c0 = pure[0];
-                    string ex = c0 == '6' ? "sh" : (c0 == '4' || c0 == '8') ? "bj" : "sz";
-                    var s = new Security { Code = ex + pure, Pure = pure, Name = name, Exchange = ex, Kind = Kind.Stock, Industry = p[0] };
-                    s.IndustryNo = Array.IndexOf(Industries, p[0]) + 1;
-                    s.Seed = Rng.Hash(seed, s.Code);
-                    var r = new Rng(s.Seed, 0, 0);
-                    s.LimitPct = name.Contains("ST") ? 0.05 : ex == "bj" ? 0.30
-                        : (pure.StartsWith("300") || pure.StartsWith("301") || pure.StartsWith("688") || pure.StartsWith("689")) ? 0.20 : 0.10;
-                    double bp;
-                    s.Base = BasePrice.TryGetValue(pure, out bp) ? bp : Math.Round(Math.Exp(Math.Log(3) + r.U() * Math.Log(40)), 2);
-                    double cap = BasePrice.ContainsKey(pure) ? 3e11 * (1 + 2 * r.U())                          // 大盘股 3000 亿 ~ 9000 亿
-                        : Math.Exp(Math.Log(2e9) + r.U() * Math.Log(100)) * (i < 2 ? 3 : 1);                         // 其余 20 亿 ~ 2000 亿，行业龙头放大
-                    s.FloatShares = Math.Round(cap / s.Base / 1e4) * 1e4;
-                    s.TotalShares = Math.Round(s.FloatShares * (1.05 + 0.5 * r.U()) / 1e4) * 1e4;
-                    s.Sigma = (0.016 + 0.014 * r.U()) * (s.LimitPct >= 0.3 ? 1.4 : s.LimitPct >= 0.2 ? 1.2 : 1);
-                    s.Beta = 0.6 + 0.8 * r.U();
-                    s.Turn = (0.004 + 0.03 * r.U() * r.U()) * (s.LimitPct >= 0.2 ? 1.8 : 1) * Math.Min(1, 2e9 / s.FloatShares);   // 盘子越大换手越低
-                    var cs = new List<string> { hints[(int)(r.U() * hints.Length)] };
-                    if (hints.Length > 1 && r.U() < 0.5) { var h2 = hints[(int)(r.U() * hints.Length)]; if (!cs.Contains(h2)) cs.Add(h2); }
-                    if (r.U() < 0.2) { var hot = r.U() < 0.5 ? "人工智能" : "机器人"; if (!cs.Contains(hot)) cs.Add(hot); }
-                    s.Concepts = cs.ToArray();
-                    all.Add(s);
-                }
+                    all.Add(Stock(seed, items[i].Substring(0, 6), items[i].Substring(6), p[0], hints, i < 2));
+            }
+            // 名录之外再按行业补一批（代码避开上面的真名，名字由字拼成），凑够全市场的规模（>1000 只，ChanDipScan 要全市场快照）
+            var used = new HashSet<string>();
+            foreach (var x in all) used.Add(x.Pure);
+            string[] pre = { "600", "601", "603", "605", "000", "002", "300", "688" };
+            int n = 0;
+            for (int k = 0; n < Fillers; k++)
+            {
+                var row = Table[k % Table.Length].Split('|');
+                string pure = pre[k % pre.Length] + (100 + (k * 37) % 900).ToString("000");
+                if (used.Contains(pure)) continue;
+                used.Add(pure);
+                string name = Syll[(k * 7) % Syll.Length].ToString() + Syll[(k * 13 + 5) % Syll.Length] + Tail[k % Tail.Length];
+                all.Add(Stock(seed, pure, name, row[0], row[1].Split(','), false));
+                n++;
             }
             foreach (var row in Others)
             {
