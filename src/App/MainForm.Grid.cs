@@ -69,6 +69,7 @@ namespace ChanAlert.App
             var sel = new HashSet<string>();
             foreach (ListViewItem it in _lv.SelectedItems) sel.Add(((StockState)it.Tag).Item.Code);
             int within = _cfg.AlertWithinBars;
+            int top = _lv.TopItem == null ? 0 : _lv.TopItem.Index;   // 每轮重填，滚动位置不动
             _lv.BeginUpdate();
             _lv.Items.Clear();
             foreach (StockState st in _mon.Snapshot())
@@ -102,6 +103,7 @@ namespace ChanAlert.App
                 _lv.Items.Add(row);
             }
             _lv.EndUpdate();
+            if (top > 0 && top < _lv.Items.Count) try { _lv.TopItem = _lv.Items[top]; } catch (Exception ex) { ErrLog.Note("MainForm.FillGrid", ex); }
         }
 
         /// <summary>这个周期里最近一个要显示的信号（按筛选条的信号勾选，勾了「只看今天」只认今天的）。</summary>
