@@ -20,7 +20,7 @@ namespace ChanAlert.Data
                    p == Period.M60 || p == Period.Day || p == Period.Week;
         }
 
-        private static string CacheDir()
+        internal static string CacheDir()
         {
             // 环境变量覆盖，否则用机器人安装目录
             string home = "";

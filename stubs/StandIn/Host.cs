@@ -31,6 +31,7 @@ namespace StandIn
             SinaFeeds.Register();
             EmFeeds.Register();
             ThsFeeds.Register();
+            KlineFeeds.Register();
             Pushes.Register();
             AiChat.Register();
             OwnServer.Register();
