@@ -119,6 +119,7 @@ namespace ChanAlert.App
         /// <summary>算一轮（调用线程上）：行情 + 各周期缠论，返回新信号。</summary>
         public List<Hit> Refresh()
         {
+            Rebuild();   // 自选股在别处改过（持仓页移出、通达信同步……）也跟上
             List<StockState> states = Snapshot();
             var codes = new List<string>();
             foreach (var st in states) codes.Add(st.Item.Code);
