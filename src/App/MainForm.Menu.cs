@@ -36,7 +36,6 @@ namespace ChanAlert.App
                 _cfg.Save(); RebuildFilterBar(); BuildColumns(); _mon.RefreshNow();
             });
             s.DropDownItems.Add("手机推送…", null, delegate { Dialog(new PushForm(_cfg)); });
-            s.DropDownItems.Add("持仓盯盘提醒…", null, delegate { Dialog(new BandPushForm(_cfg)); });
             s.DropDownItems.Add("通达信联动…", null, delegate { Dialog(new TdxLinkForm(_cfg, _mon)); });
             s.DropDownItems.Add("数据源管理…", null, delegate { Dialog(new DataSourcePanel()); });
             s.DropDownItems.Add(new ToolStripSeparator());

@@ -10,9 +10,9 @@ namespace ChanAlert.App
 {
     /// <summary>
     /// 主窗口：住在托盘里（双击托盘图标打开，关窗只是藏回托盘，托盘菜单里退出）。
-    /// 页签：缠论监控（自选股表格）/ 选股 / 持仓 / 美股 / 大神组合；菜单打开各设置和工具窗口。
+    /// 页签：缠论监控（自选股表格）/ 选股 / 持仓 / 持仓盯盘 / 美股 / 大神组合；菜单打开各设置和工具窗口。
     /// 它把各部分接起来：缠论监控引擎 → 提醒（响铃/气泡/signals.csv）+ 手机推送队列 + 通达信板块；
-    /// 持仓监控、选股面板的推送也走同一个队列；每 5 秒同步通达信自选股；早报、收盘复盘到点推送。
+    /// 持仓监控、持仓盯盘、选股面板的推送也走同一个队列；每 5 秒同步通达信自选股；早报、收盘复盘到点推送。
     /// </summary>
     public partial class MainForm : Form
     {
@@ -29,6 +29,7 @@ namespace ChanAlert.App
         TabControl _tabs;
         ScanPanel _scan;
         HoldPanel _hold;
+        BandPanel _band;
         UsScanPanel _us;
         StatusStrip _statusBar;
         ToolStripStatusLabel _status, _market;
@@ -69,6 +70,9 @@ namespace ChanAlert.App
             _tabs.TabPages.Add(Page("选股", _scan));
             _hold = new HoldPanel(_cfg, _holdMon);
             _tabs.TabPages.Add(Page("持仓", _hold));
+            _band = new BandPanel(_cfg);
+            _band.Alert.PushSink = Enqueue;
+            _tabs.TabPages.Add(Page("持仓盯盘", _band));
             _us = new UsScanPanel(_cfg);
             _tabs.TabPages.Add(Page("美股", _us));
             _tabs.TabPages.Add(Page("大神组合", new EmGuruPanel()));
@@ -106,6 +110,7 @@ namespace ChanAlert.App
             base.OnLoad(e);
             _mon.Start();
             _holdMon.Start();
+            _band.Start();
             _secTimer.Start();
             _tdxTimer.Start();
             SetStatus("正在计算 " + _cfg.Items.Count + " 只自选股 ...");

@@ -109,7 +109,7 @@ namespace ChanAlert.Tests
             using (var f = new MainForm())
             {
                 var tabs = f.Controls.OfType<TabControl>().Single();
-                Assert.Equal(new[] { "缠论监控", "选股", "持仓", "美股", "大神组合" }, tabs.TabPages.Cast<TabPage>().Select(p => p.Text));
+                Assert.Equal(new[] { "缠论监控", "选股", "持仓", "持仓盯盘", "美股", "大神组合" }, tabs.TabPages.Cast<TabPage>().Select(p => p.Text));
                 Assert.False(((ScanPanel)tabs.TabPages[1].Controls[0]).Unlocked);   // 替身的授权总是拒绝
                 Assert.Equal(4, f.MainMenuStrip.Items.Count);
             }
