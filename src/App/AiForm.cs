@@ -17,7 +17,7 @@ namespace ChanAlert.App {
         private Period _period;
         private Label _advice; private Label _head; private Label _stamp;
         private ListView _grid; private TextBox _body;
-        private Button _btnRe, _btnCopy, _btnClose;
+        private Button _btnRe, _btnCopy, _btnClose, _btnAi;
         private volatile bool _busy;
 
         private static Color AdviceColor(int level) {
@@ -80,6 +80,10 @@ namespace ChanAlert.App {
             _btnClose.Location = new Point(234, 10); _btnClose.FlatStyle = FlatStyle.System;
             _btnClose.DialogResult = DialogResult.OK;
             _btnClose.Click += delegate { Close(); };
+            _btnAi = new Button(); _btnAi.Text = "问 AI"; _btnAi.Size = new Size(88, 30);
+            _btnAi.Location = new Point(330, 10); _btnAi.FlatStyle = FlatStyle.System;
+            _btnAi.Click += delegate { AskAi(); };
+            bottom.Controls.Add(_btnAi);
             Label note = new Label(); note.Text = ShortDisclaimer; note.Location = new Point(12, 44);
             note.AutoSize = true; note.Font = new Font("Microsoft YaHei UI", 8f);
             note.ForeColor = Color.FromArgb(0x96, 0x96, 0x9b);
@@ -182,6 +186,26 @@ namespace ChanAlert.App {
                 + "\r\n────────────────\r\n本消息由程序按固定规则自动生成，是对已发生行情的客观统计，\r\n不含任何人工荐股或投资顾问服务，不构成买卖建议。\r\n证券交易有风险，决策与下单请自行判断。";
             string full = (string.IsNullOrEmpty(_name) || _name == _code) ? _code : _name + " " + _code;
             Text = "一键 AI 缠论分析 · " + full + " · " + Periods.Name(_period);
+        }
+
+        // 把这份讲解发给设置里填的大模型（AiClient），回答接在正文后面
+        private void AskAi() {
+            if (_fullText.Length == 0) return;
+            _btnAi.Enabled = false;
+            _body.AppendText("\r\n\r\n【AI 解读】正在等接口回答 ...");
+            string text = _fullText; AppConfig cfg = _cfg;
+            System.Threading.Thread th = new System.Threading.Thread(delegate() {
+                string err;
+                string ans = AiClient.Chat(cfg.AiBaseUrl, cfg.AiKey, cfg.AiModel,
+                    "你是缠论技术分析助手。下面是程序按固定缠论规则算出的结构和讲解，请用简短的中文解读要点，不构成投资建议。",
+                    text, 60, out err);
+                Action show = delegate() {
+                    _btnAi.Enabled = true;
+                    _body.AppendText("\r\n" + (ans ?? "没拿到回答：" + err + "（在【设置】的「AI 辅助」里填接口地址、Key、模型名）"));
+                };
+                try { BeginInvoke(show); } catch { }
+            });
+            th.IsBackground = true; th.Start();
         }
 
         private void CopyAll() {

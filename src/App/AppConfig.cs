@@ -179,5 +179,10 @@ namespace ChanAlert.App
             }
             return outs;
         }
+
+        // ── AI 辅助（AiClient：SettingsForm 里填，AiForm 的「问 AI」用） ──
+        public string AiBaseUrl = "";
+        public string AiKey = "";
+        public string AiModel = "";
     }
 }

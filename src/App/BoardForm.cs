@@ -175,12 +175,15 @@ namespace ChanAlert.App {
                 using (BtForm f = new BtForm(BtForm.Kind.Board, _cfg)) f.ShowDialog(this);
             };
             top.Controls.Add(bt);
+            Button be = UiKit.Button("ETF缠论", 510, 7, 76, 26);
+            be.Click += delegate { RunEtfScan(be); };
+            top.Controls.Add(be);
             Label l2 = new Label(); l2.Text = "综合分 = 5日涨幅40% + 20日涨幅30% + 当日15% + 5日主力净流入15%（按排名归一）";
-            l2.Location = new Point(424, 12); l2.AutoSize = true;
+            l2.Location = new Point(594, 12); l2.AutoSize = true;
             l2.ForeColor = Color.FromArgb(120, 120, 120);
             top.Controls.Add(l2);
             _lblInfo = new Label();
-            _lblInfo.Location = new Point(960, 12); _lblInfo.AutoSize = true;
+            _lblInfo.Location = new Point(1120, 12); _lblInfo.AutoSize = true;
             _lblInfo.ForeColor = Color.FromArgb(110, 110, 110);
             top.Controls.Add(_lblInfo);
 
@@ -409,6 +412,21 @@ namespace ChanAlert.App {
             if (col == 4) return r.D5;
             if (col == 5) return r.D20;
             return r.D60;
+        }
+
+        /// <summary>表里"能买的 ETF"逐只跑 EtfScan（30分/日线/周线缠论 + 均线趋势），结果列成一张表。</summary>
+        void RunEtfScan(Button btn) {
+            var etfs = new List<KeyValuePair<string, string>>();
+            var seen = new HashSet<string>();
+            foreach (Row r in _rows)
+                if (r.EtfCode.Length > 0 && seen.Add(r.EtfCode)) etfs.Add(new KeyValuePair<string, string>(r.EtfCode, r.EtfName));
+            if (etfs.Count == 0) { _lblInfo.Text = "表里还没有能买的 ETF，先刷新"; return; }
+            RowsForm.Run(btn, _lblInfo, "ETF 多级别缠论 / 趋势",
+                new[] { "代码", "名称", "结论", "评分", "现价", "涨跌%", "趋势", "MACD", "缠论", "各级别", "中枢", "依据" },
+                say => ChanAlert.Scan.EtfScan.Analyze(etfs, say).ConvertAll(e => e.Err.Length > 0
+                    ? new[] { e.Code, e.Name, e.Verdict, "", "", "", "", "", "", "", "", e.Err }
+                    : new[] { e.Code, e.Name, e.Verdict, e.Score.ToString(), e.Price.ToString("F3"), e.ChangePct.ToString("F2"), e.TrendText,
+                              e.MacdText, e.ChanText, e.ChanAll, e.ZsText, e.ReasonText }));
         }
 
         /// <summary>打开对应 ETF 的 K线图（自动切到日线 —— 这是看板块波段的周期）。</summary>

@@ -172,7 +172,7 @@ namespace ChanAlert.App
             gbQ.Controls.Add(_btnQuery);
 
             var lbHint = new Label();
-            lbHint.Text = "直接写美股代码就行：AAPL / NVDA / TSLA / SPY / BABA（回车也能查）";
+            lbHint.Text = "直接写美股代码就行：AAPL / NVDA / TSLA / SPY / BABA，中文名也能搜（回车也能查）";
             lbHint.Font = new Font("Microsoft YaHei UI", 8.5f);
             lbHint.ForeColor = Color.FromArgb(90, 90, 95);
             lbHint.AutoSize = true;
@@ -349,7 +349,8 @@ namespace ChanAlert.App
             string raw = _txtCode.Text == null ? "" : _txtCode.Text.Trim();
             if (raw.Length == 0) { MessageBox.Show(this, "先输个代码，比如 AAPL。", "查哪只票", MessageBoxButtons.OK, MessageBoxIcon.Information); _txtCode.Focus(); return; }
 
-            string sym = UsQuote.TickerOf(raw);
+            // 写的是中文名（英伟达、三倍做多纳指…）就先用新浪 suggest 搜出代码
+            string sym = UsQuote.TickerOf(System.Text.Encoding.UTF8.GetByteCount(raw) > raw.Length ? UsSearch.Resolve(raw) : raw);
             if (sym.Length == 0)
             {
                 MessageBox.Show(this, "认不出这个代码：" + raw + "\r\n\r\n美股直接写字母，比如 AAPL / NVDA / TSLA。", "代码不对", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -72,7 +72,11 @@ namespace ChanAlert.App
             _btnClose.Click += delegate { Close(); };
             top.Controls.Add(_btnClose);
 
-            _status = new Label(); _status.Left = 392; _status.Top = 43; _status.Width = 610; _status.Height = 20; _status.AutoSize = false;
+            Button btnYouzi = UiKit.Button("游资席位", 386, 38, 90, 26);
+            btnYouzi.Click += delegate { RunYouzi(btnYouzi); };
+            top.Controls.Add(btnYouzi);
+
+            _status = new Label(); _status.Left = 488; _status.Top = 43; _status.Width = 514; _status.Height = 20; _status.AutoSize = false;
             _status.ForeColor = Color.Gray;
             _status.Anchor = AnchorStyles.Top | AnchorStyles.Left;
             top.Controls.Add(_status);
@@ -264,6 +268,23 @@ namespace ChanAlert.App
             _lvTheme.EndUpdate();
             ListSort.Reapply(_lvTheme);
             _head.Text = string.Format("共 {0} 个交易日 —— 下半部分是 {1} 的题材分布", boards.Count, last.Date.ToString("MM-dd"));
+        }
+
+        /// <summary>最近一个龙虎榜日的游资席位（YouziFeed：游资外号、营业部、买卖净额），列成一张表。</summary>
+        private void RunYouzi(Button btn)
+        {
+            RowsForm.Run(btn, _status, "游资席位",
+                new[] { "游资", "营业部", "代码", "名称", "题材", "买入(万)", "卖出(万)", "净买(万)", "来源" },
+                say =>
+                {
+                    DateTime day = ChanAlert.Data.LhbFeed.LatestTradingDay();
+                    say("正在取 " + day.ToString("MM-dd") + " 的游资席位 ...");
+                    string err, note;
+                    var list = ChanAlert.Data.YouziFeed.Fetch(day, out err, out note, false);
+                    if (list == null) throw new Exception(day.ToString("MM-dd") + " " + err);
+                    return list.ConvertAll(r => new[] { r.Youzi, r.Yyb, r.Code, r.Name, r.Concept,
+                        r.Buy.ToString("F0"), r.Sell.ToString("F0"), r.Net.ToString("F0"), note });
+                });
         }
 
         /// <summary>把当日数据翻译成一句人话:  涨停家数 + 炸板率。</summary>

@@ -1,11 +1,13 @@
 using System.Drawing;
 using System.Windows.Forms;
+using ChanAlert.Data;
 
 namespace ChanAlert.App {
     public class SettingsForm : Form {
         private AppConfig _c;
         private NumericUpDown _nRefresh, _nWithin, _nGap, _nDiv;
         private CheckBox _cb60, _cbTrend, _cbSound, _cbBalloon, _cbOnlyTrade, _cbLog;
+        private TextBox _tAiUrl, _tAiKey, _tAiModel;
 
         public SettingsForm(AppConfig cfg) {
             _c = cfg;
@@ -36,6 +38,23 @@ namespace ChanAlert.App {
 
             y = Group("记录", y);
             _cbLog = Check("把信号写入 CSV 日志", _c.LogEnabled, ref y);
+            y += 8;
+
+            y = Group("AI 辅助（OpenAI 兼容接口：只填接口地址 + Key + 模型名）", y);
+            var preset = new ComboBox { Left = 16, Top = y, Width = 396, DropDownStyle = ComboBoxStyle.DropDownList };
+            preset.Items.Add("选一个常用预设，自动填地址和模型名…");
+            foreach (var p in AiClient.Presets) preset.Items.Add(p.Name);
+            preset.SelectedIndex = 0;
+            Controls.Add(preset);
+            y += 30;
+            _tAiUrl = Edit("接口地址", _c.AiBaseUrl, ref y);
+            _tAiKey = Edit("API Key", _c.AiKey, ref y);
+            _tAiModel = Edit("模型名", _c.AiModel, ref y);
+            preset.SelectedIndexChanged += delegate {
+                if (preset.SelectedIndex <= 0) return;
+                var p = AiClient.Presets[preset.SelectedIndex - 1];
+                _tAiUrl.Text = p.BaseUrl; _tAiModel.Text = p.Model;
+            };
 
             var note = new Label { Left = 16, Top = y + 6, Width = 420, Height = 30, ForeColor = Color.Gray,
                 Text = "参数改动会立即生效并重新计算。改大「成笔最小间隔」会让笔变少、中枢变大。" };
@@ -73,6 +92,13 @@ namespace ChanAlert.App {
             y += 26;
             return cb;
         }
+        private TextBox Edit(string label, string val, ref int y) {
+            Controls.Add(new Label { Text = label, Left = 16, Top = y + 3, Width = 80, Height = 20 });
+            var t = new TextBox { Left = 100, Top = y, Width = 312, Height = 24, Text = val ?? "" };
+            Controls.Add(t);
+            y += 30;
+            return t;
+        }
         private void Apply() {
             _c.QuoteRefreshSec = (int)_nRefresh.Value;
             _c.Enable60 = _cb60.Checked;
@@ -84,6 +110,7 @@ namespace ChanAlert.App {
             _c.AlertBalloon = _cbBalloon.Checked;
             _c.AlertOnlyTradingHours = _cbOnlyTrade.Checked;
             _c.LogEnabled = _cbLog.Checked;
+            _c.AiBaseUrl = _tAiUrl.Text.Trim(); _c.AiKey = _tAiKey.Text.Trim(); _c.AiModel = _tAiModel.Text.Trim();
         }
     }
 }

@@ -49,8 +49,15 @@ namespace ChanAlert.App {
             _chkAllPeriods.CheckedChanged += delegate { if (!_busy) Run(); };
             top.Controls.Add(_chkAllPeriods);
 
+            Button btnHist = UiKit.Button("买点回算", 210, 10, 92, 26);
+            btnHist.Click += delegate { RunHistBuyPoint(btnHist); };
+            top.Controls.Add(btnHist);
+            Button btnTrack = UiKit.Button("信号日志跟踪", 308, 10, 104, 26);
+            btnTrack.Click += delegate { RunSignalTracker(btnTrack); };
+            top.Controls.Add(btnTrack);
+
             _status = new Label();
-            _status.Location = new Point(220, 15);
+            _status.Location = new Point(424, 15);
             _status.AutoSize = true;
             _status.ForeColor = Color.FromArgb(95, 95, 100);
             _status.Text = "准备统计";
@@ -115,10 +122,7 @@ namespace ChanAlert.App {
                 _status.Text = "缠论监控列表为空，先添加股票";
                 return;
             }
-            Period[] periods = _chkAllPeriods.Checked
-                ? new Period[] { Period.M1, Period.M5, Period.M15, Period.M30, Period.M60, Period.Day, Period.Week }
-                : (_cfg != null ? _cfg.ActivePeriods() : new Period[] { Period.Day });
-            if (periods.Length == 0) periods = new Period[] { Period.Day };
+            Period[] periods = ChosenPeriods();
 
             _busy = true;
             _btnRun.Enabled = false;
@@ -129,6 +133,42 @@ namespace ChanAlert.App {
             t.IsBackground = true;
             t.Name = "SignalPerformanceForm";
             t.Start();
+        }
+
+        private Period[] ChosenPeriods() {
+            Period[] periods = _chkAllPeriods.Checked
+                ? new Period[] { Period.M1, Period.M5, Period.M15, Period.M30, Period.M60, Period.Day, Period.Week }
+                : (_cfg != null ? _cfg.ActivePeriods() : new Period[] { Period.Day });
+            if (periods.Length == 0) periods = new Period[] { Period.Day };
+            return periods;
+        }
+
+        private List<string> ChosenPeriodNames() {
+            return new List<Period>(ChosenPeriods()).ConvertAll(Periods.Name);
+        }
+
+        // 监控名单里每只股 × 每个周期：近 20 天最早的买点，到最近收盘价的收益（HistBuyPoint）
+        private void RunHistBuyPoint(Button btn) {
+            List<WatchItem> watch = new List<WatchItem>(_cfg.Items);
+            List<string> names = ChosenPeriodNames();
+            RowsForm.Run(btn, _status, "监控股近 20 天买点回算",
+                new[] { "代码", "名称", "周期", "最早买点", "买点时间", "买点价", "截止价", "收益", "持有天数", "说明" },
+                say => HistBuyPoint.Analyze(watch, names, 20, say).ConvertAll(r => r.Err.Length > 0
+                    ? new[] { r.Code, r.Name, r.Period, "", "", "", "", "", "", r.Err }
+                    : new[] { r.Code, r.Name, r.Period, r.FirstKind, r.FirstTime.ToString("MM-dd HH:mm"), r.FirstPrice.ToString("F2"),
+                              r.CutoffPrice.ToString("F2"), Signed(r.Ret), r.HoldDays.ToString(), "窗口内买点 " + r.SigCount + " 个" }));
+        }
+
+        // signals.csv 里每条信号按信号价买入、拿最近收盘价算对错（SignalTracker）
+        private void RunSignalTracker(Button btn) {
+            string csv = System.IO.Path.Combine(AppConfig.BaseDir(), "signals.csv");
+            List<string> names = ChosenPeriodNames();
+            RowsForm.Run(btn, _status, "信号日志跟踪（signals.csv）",
+                new[] { "代码", "名称", "周期", "方向", "样本数", "做对", "平均涨跌", "最好", "最差", "截止", "太新未算" },
+                say => SignalTracker.Analyze(csv, 0, null, names, say).ConvertAll(st => new[] {
+                    st.Code, st.Name, st.Period, st.IsBuy ? "买" : "卖", st.Samples.ToString(), st.Win.ToString(),
+                    st.Samples > 0 ? Signed(st.SumRet / st.Samples) : "-", Signed(st.Best), Signed(st.Worst),
+                    st.Cutoff.ToString("MM-dd"), st.Skipped.ToString() }));
         }
 
         private void DoRun(List<string> codes, Period[] periods) {

@@ -85,7 +85,7 @@ namespace ChanAlert.Data {
             // 任务 P9-16：显式 TLS1.2（.NET 4.0/4.5 默认 TLS1.0，http 接口不受影响，
             // 现在大多数 AI 大模型接口都是 https 了）
             try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } catch { }
-            var req = (HttpWebRequest)WebRequest.Create(url);
+            var req = (HttpWebRequest)WebRequest.Create(MarketData.Redirect(url));
             req.Method = "POST";
             req.ContentType = "application/json; charset=utf-8";
             req.Accept = "application/json";
