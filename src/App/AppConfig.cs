@@ -179,5 +179,8 @@ namespace ChanAlert.App
             }
             return outs;
         }
+
+        // ── 持仓盯盘（BandPanel）：顶部勾选的周期，写法同 ShowPeriods ──
+        public string BandPeriods = "30,D";
     }
 }
