@@ -45,12 +45,12 @@ namespace ChanAlert.App
             top.Height = 38;
             top.BackColor = Color.FromArgb(248, 249, 252);
             Label tag = new Label();
-            tag.Left = 12; tag.Top = 10; tag.Width = 70; tag.AutoSize = false;
+            tag.Left = 12; tag.Top = 10; tag.Width = 92; tag.AutoSize = false;
             tag.Font = _fBold; tag.ForeColor = Color.FromArgb(40, 60, 110);
             tag.Text = "做哪几个周期";
             top.Controls.Add(tag);
             List<Period> on = AppConfig.ParsePeriods(_cfg.BandPeriods);
-            int x = 86;
+            int x = 108;
             foreach (Period p in _choices)
             {
                 CheckBox cb = new CheckBox();

@@ -58,7 +58,7 @@ namespace ChanAlert.Scan
             if (q != null && q.Valid)
             {
                 r.HasQuote = true; r.Price = q.Price; r.ChangePct = q.ChangePct;
-                if (string.IsNullOrEmpty(r.Name)) r.Name = q.Name;
+                if (string.IsNullOrEmpty(h.Name)) r.Name = h.Name = q.Name;
             }
             if (r.Cost > 0 && r.HasQuote) { r.ProfitPct = (r.Price - r.Cost) / r.Cost * 100.0; r.ProfitAmt = (r.Price - r.Cost) * r.Qty; }
 
