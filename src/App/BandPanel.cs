@@ -128,6 +128,12 @@ namespace ChanAlert.App
             if (_timer != null) { _timer.Stop(); _timer.Dispose(); _timer = null; }
         }
 
+        protected override void OnHandleCreated(EventArgs e)
+        {
+            base.OnHandleCreated(e);
+            FillList();   // 句柄建好之前算完的那一轮
+        }
+
         protected override void Dispose(bool disposing)
         {
             if (disposing) Stop();

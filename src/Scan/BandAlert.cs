@@ -51,7 +51,7 @@ namespace ChanAlert.Scan
         }
 
         /// <summary>一只持仓的一行：periods 从小到大，bars 是各周期的 K 线（缺的周期那一格为空）。</summary>
-        public static Row Build(Holdings.Item h, Quote q, List<Period> periods, Dictionary<Period, List<Bar>> bars, ChanEngine eng)
+        private static Row Build(Holdings.Item h, Quote q, List<Period> periods, Dictionary<Period, List<Bar>> bars, ChanEngine eng)
         {
             Row r = new Row { Hold = h, Code = h.Code, Name = h.Name, Cost = h.Cost, Qty = h.Qty, StopPrice = h.StopPrice,
                               Target1 = h.Target1, Target2 = h.Target2, HoldNote = h.Note, Periods = periods };
@@ -91,7 +91,7 @@ namespace ChanAlert.Scan
         // 或现价已经破了信号价（买点跌破、卖点涨过），算失效，不再给方向。
         private static Cell BuildCell(Period p, ChanResult r, double price)
         {
-            Cell c = new Cell { Period = p, PeriodName = Periods.Name(p) };
+            Cell c = new Cell { PeriodName = Periods.Name(p) };
             if (r == null) { c.Text = "无数据"; return c; }
             Signal main = null, newer = null;
             for (int i = r.Signals.Count - 1; i >= 0 && main == null; i--)
@@ -210,7 +210,6 @@ namespace ChanAlert.Scan
         /// <summary>一个周期一格。</summary>
         public class Cell
         {
-            public Period Period;
             public string PeriodName = "";
             public string Text = "";                     // ▲二买 / ▼顶背驰…，没有信号为空
             public DateTime SigTime = DateTime.MinValue;
