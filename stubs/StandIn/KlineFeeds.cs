@@ -4,6 +4,9 @@
 //   money.finance.sina.com.cn/.../CN_MarketData.getKLineData?symbol=&scale=&datalen=   新浪 A 股 K 线
 //   d.10jqka.com.cn/v6/line/hs_600000/01/last.js                               同花顺日线
 //   stock2.finance.sina.com.cn/futures/api/jsonp.php/var%20_RB0=/InnerFuturesNewService.getDailyKLine|getFewMinLine   新浪期货 K 线
+//   stock2.finance.sina.com.cn/futures/api/jsonp.php/var%20_GC=/GlobalFuturesService.getGlobalFuturesDailyKLine      新浪外盘期货日线
+//   gu.sina.cn/ft/api/jsonp.php/var%20_GC_5=/GlobalService.getMink?symbol=GC&type=5                                   新浪外盘期货分钟线
+//   vip.stock.finance.sina.com.cn/forex/api/jsonp.php/var%20_fx_susdcny=/NewForexService.getDayKLine|getMinKline     新浪外汇 K 线
 //   stock.finance.sina.com.cn/usstock/api/jsonp_v2.php/var%20_AAPL=/US_MinKService.getDailyK|getMinK                  新浪美股 K 线
 // 全部由 Market 按时钟算出（今天盘中最后一根是到此刻为止的半根）。具体期货合约按主连的走势给。
 using System;
@@ -24,6 +27,8 @@ namespace StandIn
             Http.Route("d.10jqka.com.cn", "/v6/line/", Ths);
             Http.Route("stock2.finance.sina.com.cn", "/futures/api/jsonp.php/", SinaFutures);
             Http.Route("stock.finance.sina.com.cn", "/usstock/api/jsonp_v2.php/", SinaUs);
+            Http.Route("gu.sina.cn", "/ft/api/jsonp.php/", SinaGlobalMin);
+            Http.Route("vip.stock.finance.sina.com.cn", "/forex/api/jsonp.php/", SinaForex);
         }
 
         /// <summary>code 的 K 线：minutes = 0 日线，-1 周线，其余 N 分钟线；只留最后 n 根。</summary>
@@ -121,15 +126,26 @@ namespace StandIn
 
         // ---------- 新浪期货 / 美股（jsonp：路径里带 var%20_X=/服务名.方法） ----------
 
-        // 回 var _X=([{"d":..,"o":..,"h":..,"l":..,"c":..,"v":..},...]);  变量名取路径里 var%20_X= 那段；不认识的品种回 null
-        static void Jsonp(Req r, Security s, int minutes, int n)
+        // 变量名取路径里 var%20_X= 那段
+        static string VarName(Req r)
         {
             int eq = r.Path.LastIndexOf("=/"), sl = eq < 0 ? -1 : r.Path.LastIndexOf('/', eq);
-            string name = eq < 0 ? "var _" : Req.Unescape(r.Path.Substring(sl + 1, eq - sl - 1));
-            string body = s == null ? "null" : Json.Arr(Bars(s, minutes, n).Select(b => Json.Obj(
-                "d", T(b, minutes > 0, "yyyy-MM-dd", "yyyy-MM-dd HH:mm:ss"), "o", P(s, b.Open), "h", P(s, b.High),
-                "l", P(s, b.Low), "c", P(s, b.Close), "v", Json.F(b.Volume, 0))));
-            r.Text(name + "=(" + body + ");", "application/javascript; charset=utf-8");
+            return eq < 0 ? "var _" : Req.Unescape(r.Path.Substring(sl + 1, eq - sl - 1));
+        }
+
+        // 回 var _X=([{"d":..,"o":..,"h":..,"l":..,"c":..,"v":..},...]);  不认识的品种回 null。
+        // keys 换字段名（外盘日线 date,open,high,low,close,volume；外汇分钟线没有量，只给前五个）
+        static void Jsonp(Req r, Security s, int minutes, int n, string keys = "d,o,h,l,c,v")
+        {
+            var k = keys.Split(',');
+            string body = s == null ? "null" : Json.Arr(Bars(s, minutes, n).Select(b =>
+            {
+                var kv = new List<object> { k[0], T(b, minutes > 0, "yyyy-MM-dd", "yyyy-MM-dd HH:mm:ss"), k[1], P(s, b.Open), k[2], P(s, b.High),
+                    k[3], P(s, b.Low), k[4], P(s, b.Close) };
+                if (k.Length > 5) { kv.Add(k[5]); kv.Add(Json.F(b.Volume, 0)); }
+                return Json.Obj(kv.ToArray());
+            }));
+            r.Text(VarName(r) + "=(" + body + ");", "application/javascript; charset=utf-8");
         }
 
         static void SinaFutures(Req r)
@@ -138,9 +154,26 @@ namespace StandIn
             int i = 0;
             while (i < sym.Length && char.IsLetter(sym[i])) i++;
             var s = i > 0 ? M.Find("nf_" + sym.Substring(0, i) + "0") : null;
-            if (r.Path.EndsWith("InnerFuturesNewService.getDailyKLine")) Jsonp(r, s, 0, 0);
+            if (r.Path.EndsWith("GlobalFuturesService.getGlobalFuturesDailyKLine")) Jsonp(r, M.Find("hf_" + sym), 0, 0, "date,open,high,low,close,volume");
+            else if (r.Path.EndsWith("InnerFuturesNewService.getDailyKLine")) Jsonp(r, s, 0, 0);
             else if (r.Path.EndsWith("InnerFuturesNewService.getFewMinLine")) Jsonp(r, s, Int(r.Q("type", "5"), 5), 1023);
             else Jsonp(r, null, 0, 0);
+        }
+
+        // symbol=GC&type=5 → 外盘期货 N 分钟线
+        static void SinaGlobalMin(Req r)
+        {
+            Jsonp(r, r.Path.EndsWith("GlobalService.getMink") ? M.Find("hf_" + r.Q("symbol")) : null, Int(r.Q("type", "5"), 5), 1023);
+        }
+
+        // getDayKLine?symbol=fx_susdcny → var _fx_susdcny=("日期,开,低,高,收,|...");  getMinKline?symbol=&scale=5&datalen=N → [{d,o,h,l,c}]
+        static void SinaForex(Req r)
+        {
+            var s = r.Q("symbol").StartsWith("fx_") ? M.Find(r.Q("symbol")) : null;
+            if (r.Path.EndsWith("NewForexService.getMinKline")) { Jsonp(r, s, Int(r.Q("scale", "5"), 5), Math.Min(1023, Int(r.Q("datalen", "320"), 320)), "d,o,h,l,c"); return; }
+            if (s == null || !r.Path.EndsWith("NewForexService.getDayKLine")) { r.Text(VarName(r) + "=(null);", "application/javascript; charset=utf-8"); return; }
+            var rows = Bars(s, 0, 0).Select(b => string.Join(",", b.Time.ToString("yyyy-MM-dd"), P(s, b.Open), P(s, b.Low), P(s, b.High), P(s, b.Close), ""));
+            r.Text(VarName(r) + "=(\"" + string.Join("|", rows) + "\");", "application/javascript; charset=utf-8");
         }
 
         static void SinaUs(Req r)

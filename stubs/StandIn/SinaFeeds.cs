@@ -2,7 +2,7 @@
 //   vip.stock.finance.sina.com.cn/.../Market_Center.getHQNodeData       全市场分页列表（JSON，中文写成 \uXXXX）
 //   vip.stock.finance.sina.com.cn/.../Market_Center.getHQNodeStockCount 节点股票数（"5123"）
 //   suggest3.sinajs.cn/suggest/type=41&key=..                           搜索联想（var suggestdata="…";，GBK）
-//   hq.sinajs.cn/list=..                                                实时串（A 股、gb_ 美股、nf_ 期货合约，GBK）
+//   hq.sinajs.cn/list=..                                                实时串（A 股、gb_ 美股、nf_ 期货合约、hf_ 外盘期货、fx_ 外汇，GBK）
 //   stock.finance.sina.com.cn/usstock/api/jsonp.php/CB/US_CategoryService.getList   美股列表（jsonp）
 // 全部由 Market 按时钟算出。
 using System;
@@ -135,6 +135,8 @@ namespace StandIn
             var s = M.Find(c);
             if (s == null) return "";
             if (lo.StartsWith("gb_") && s.Kind == Kind.Us) return Us(M.Quote(s.Code));
+            if (lo.StartsWith("hf_") && s.Kind == Kind.Futures) return Global(M.Quote(s.Code));
+            if (lo.StartsWith("fx_") && s.Kind == Kind.Futures) return Forex(M.Quote(s.Code));
             if (lo.Length != 8 || s.Kind == Kind.Us || s.Kind == Kind.Futures) return "";
             var q = M.Quote(s.Code);
             var b = QqFeeds.Book(q);
@@ -152,7 +154,8 @@ namespace StandIn
         {
             var s = q.Sec;
             var d = M.Daily(s.Code);
-            double hi = d.Skip(Math.Max(0, d.Count - 250)).Max(x => x.High), lo = d.Skip(Math.Max(0, d.Count - 250)).Min(x => x.Low);
+            double hi, lo;
+            YearRange(d, out hi, out lo);
             double avg = d.Skip(Math.Max(0, d.Count - 11)).Take(10).Average(x => x.Volume);
             var g = new Rng(s.Seed, 0, 9);
             double eps = s.Base / (10 + 40 * g.U());
@@ -164,8 +167,35 @@ namespace StandIn
             return string.Join(",", f);
         }
 
+        // 近一年（250 根日线）的最高、最低
+        static void YearRange(List<Bar> d, out double hi, out double lo)
+        {
+            hi = d.Skip(Math.Max(0, d.Count - 250)).Max(x => x.High); lo = d.Skip(Math.Max(0, d.Count - 250)).Min(x => x.Low);
+        }
+
+        /// <summary>hf_ 外盘期货：现价,,买,卖,高,低,时间,昨收,开,持仓,买量,卖量,日期,名称,成交量。</summary>
+        static string Global(Quote q)
+        {
+            var s = q.Sec;
+            return string.Join(",", P(s, q.Price), "", P(s, q.Bid1), P(s, q.Ask1), P(s, q.High), P(s, q.Low), q.Time.ToString("HH:mm:ss"), P(s, q.PreClose),
+                P(s, q.Open), Json.F(s.FloatShares, 0), Json.F(q.Bid1Vol, 0), Json.F(q.Ask1Vol, 0), q.Time.ToString("yyyy-MM-dd"), s.Name, Json.F(q.Volume, 0));
+        }
+
+        /// <summary>fx_ 外汇：时间,买,卖,昨收,点差,开,高,低,现价,名称,涨跌%,涨跌,振幅%,报价机构,年高,年低,,日期。</summary>
+        static string Forex(Quote q)
+        {
+            var s = q.Sec;
+            double hi, lo;
+            YearRange(M.Daily(s.Code), out hi, out lo);
+            return string.Join(",", q.Time.ToString("HH:mm:ss"), P(s, q.Bid1), P(s, q.Ask1), P(s, q.PreClose), Json.F((q.Ask1 - q.Bid1) / s.Tick, 0),
+                P(s, q.Open), P(s, q.High), P(s, q.Low), P(s, q.Price), s.Name, Json.F(q.ChangePct, 2), P(s, q.Change),
+                Json.F(q.PreClose > 0 ? (q.High - q.Low) / q.PreClose * 100 : 0, 4), "", P(s, hi), P(s, lo), "", q.Time.ToString("yyyy-MM-dd"));
+        }
+
         /// <summary>nf_ 期货合约：名称,时间,开,高,低,昨收,买价,卖价,最新,均价,昨结算,买量,卖量,持仓量,成交量,交易所,品种,日期。
-        /// 主力月（离现在最近、至少隔一个月的活跃月）持仓和成交最大，价格由主连价格加期限升水；一年以外或过期的合约无数据。</summary>
+        /// 中金所（股指）另是一种排法：开,高,低,最新,成交量,成交额,持仓量,今收,今结算,涨停,跌停,昨虚实度,今虚实度,昨收,昨结算,昨持仓,
+        /// 买一价,买一量…（五档）,卖一价,卖一量…（五档）,36 日期,时间,合约乘数,1,（八个空）,均价,名称。
+        /// 主力月（离现在最近、至少隔一个月的活跃月；股指为当月）持仓和成交最大，价格由主连价格加期限升水；一年以外或过期的合约无数据。</summary>
         static string Futures(string contract)
         {
             int i = 0;
@@ -185,8 +215,9 @@ namespace StandIn
                 var m = new DateTime(2000 + yymm / 100, Math.Max(1, Math.Min(12, yymm % 100)), 1);
                 int ahead = (m.Year - now.Year) * 12 + m.Month - now.Month;
                 if (ahead < 0 || ahead > 12) return "";
-                int[] active = prod == "AU" ? new[] { 6, 12 } : new[] { 1, 5, 10 };
-                var mainMonth = new DateTime(now.Year, now.Month, 1).AddMonths(2);
+                bool cf = main.Exchange == "CFFEX";   // 股指：每月都有合约，当月的最活跃
+                int[] active = prod == "AU" ? new[] { 6, 12 } : cf ? Enumerable.Range(1, 12).ToArray() : new[] { 1, 5, 10 };
+                var mainMonth = new DateTime(now.Year, now.Month, 1).AddMonths(cf ? 0 : 2);
                 while (Array.IndexOf(active, mainMonth.Month) < 0) mainMonth = mainMonth.AddMonths(1);
                 int dist = Math.Abs((m.Year - mainMonth.Year) * 12 + m.Month - mainMonth.Month);
                 double w = Array.IndexOf(active, m.Month) >= 0 ? 1.0 / (1 + dist) : 0.03 / (1 + dist);
@@ -196,9 +227,21 @@ namespace StandIn
                 name = pname + tail;
             }
             else oi = main.FloatShares;
-            Func<double, string> p = v => Json.F(Math.Round(v), 3);
+            Func<double, string> p = v => Json.F(Math.Round(v, main.Decimals), 3);
+            if (main.Exchange == "CFFEX")
+            {
+                int mult = prod == "IF" ? 300 : 200;
+                var f = new List<string> { p(open), p(high), p(low), p(price), Json.F(Math.Round(vol), 0), Json.F(Math.Round(vol) * price * mult, 3), Json.F(oi, 3),
+                    p(price), "0.000", p(pre * 1.1), p(pre * 0.9), "0.000", "0.000", p(pre), p(pre), Json.F(oi, 3), p(price - 0.2), "12" };
+                for (int k = 0; k < 4; k++) { f.Add("0.000"); f.Add("0"); }
+                f.Add(p(price)); f.Add("15");
+                for (int k = 0; k < 4; k++) { f.Add("0.000"); f.Add("0"); }
+                f.AddRange(new[] { q.Time.ToString("yyyy-MM-dd"), q.Time.ToString("HH:mm:ss"), mult.ToString(), "1", "", "", "", "", "", "", "", "", p((high + low + price) / 3), name });
+                return string.Join(",", f);
+            }
+            string ex = main.Exchange == "DCE" ? "连" : main.Exchange == "CZCE" ? "郑" : "沪";
             return string.Join(",", name, q.Time.ToString("HHmmss"), p(open), p(high), p(low), p(pre), p(price - 1), p(price), p(price), p((high + low + price) / 3), p(pre),
-                "12", "15", Json.F(oi, 3), Json.F(Math.Round(vol), 0), "沪", pname, q.Time.ToString("yyyy-MM-dd"), "0", "", "", "", "", "", "", "", "");
+                "12", "15", Json.F(oi, 3), Json.F(Math.Round(vol), 0), ex, pname, q.Time.ToString("yyyy-MM-dd"), "0", "", "", "", "", "", "", "", "");
         }
 
         // ---------- 美股列表 ----------

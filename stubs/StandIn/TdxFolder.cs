@@ -2,7 +2,7 @@
 //   vipdoc/{sh,sz,bj}/lday/{code}.day      日线，32 字节/条：日期 int、开高低收 int(×100)、成交额 float、成交量 int(股；指数为手)、保留
 //   vipdoc/*/fzline/{code}.lc5             5 分钟线，32 字节/条：日期 ushort((年-2004)×2048+月×100+日)、分钟 ushort(时×60+分)、开高低收 float、额 float、量 int、保留
 //   vipdoc/*/minline/{code}.lc1            1 分钟线（通达信自己的位置），fzline/{code}.lc1 再放一份（TdxLocalSource 在 fzline 里找 .lc1）
-//   期货 vipdoc/sq/lday/RB0.day、美股 vipdoc/ds/lday/74#AAPL.day（扩展市场）
+//   国内期货按交易所 vipdoc/{sq,ds,cz,zf}/lday/RB0.day（上期所/能源中心、大商所、郑商所、中金所；外盘期货、外汇不写）、美股 vipdoc/ds/lday/74#AAPL.day（扩展市场）
 //   T0002/blocknew/zxg.blk、blocknew.cfg 和登记的自定义板块 .blk（GBK，代码行 1600000 / 0000001 / 2835185）
 //   T0002/hq_cache/tdxhy.cfg（每只股票的行业：市场|代码|T行业|||X行业）、tdxzs.cfg（行业名|指数代码|类型|1|级别|行业代码）
 // 和真通达信一样只写已收盘的日子（盘中写出的目录没有今天）。
@@ -24,7 +24,8 @@ namespace StandIn
             int n = 0;
             foreach (var s in M.All)
             {
-                string mkt = s.Kind == Kind.Futures ? "sq" : s.Kind == Kind.Us ? "ds" : s.Exchange;
+                if (s.Kind == Kind.Futures && !s.Code.StartsWith("nf_")) continue;
+                string mkt = s.Kind == Kind.Futures ? (s.Exchange == "DCE" ? "ds" : s.Exchange == "CZCE" ? "cz" : s.Exchange == "CFFEX" ? "zf" : "sq") : s.Kind == Kind.Us ? "ds" : s.Exchange;
                 string file = s.Kind == Kind.Futures ? s.Pure : s.Kind == Kind.Us ? "74#" + s.Pure : s.Code;
                 var day = M.Daily(s.Code);
                 var mins = M.Minutes(s.Code, 11);

@@ -1,4 +1,4 @@
-// 替身：证券名录 —— 代替交易所的证券列表（沪深京 A 股、指数、ETF、期货主连、美股）及其行业/概念归属。
+// 替身：证券名录 —— 代替交易所的证券列表（沪深京 A 股、指数、ETF、国内期货主连、外盘期货、外汇、美股）及其行业/概念归属。
 // 代码和名称取真实的常见品种；行业用申万一级名称，概念取程序板块看板认得的概念名。
 using System;
 using System.Collections.Generic;
@@ -7,7 +7,7 @@ namespace StandIn
 {
     public enum Kind { Stock, Index, Etf, Futures, Us }
 
-    /// <summary>一个品种。Code 是行情代码（sh600000 / gb_aapl / nf_RB0），Pure 是纯代码（600000 / AAPL / RB0）。</summary>
+    /// <summary>一个品种。Code 是行情代码（sh600000 / gb_aapl / nf_RB0 / hf_GC / fx_susdcny），Pure 是纯代码（600000 / AAPL / RB0 / GC / susdcny）。</summary>
     public class Security
     {
         public string Code = "", Pure = "", Name = "", Exchange = "", Industry = "";
@@ -15,11 +15,11 @@ namespace StandIn
         public double LimitPct;                  // 涨跌停幅度：0.10 主板 / 0.20 创业板科创板 / 0.30 北交所 / 0.05 ST；指数、美股、期货 0
         public string[] Concepts = new string[0];
         public double FloatShares, TotalShares;  // 股（指数：全市场折算股本）
-        public int Decimals = 2;                 // ETF 3 位小数
+        public int Decimals = 2;                 // ETF 3 位小数，外汇 3~4 位
         public int IndustryNo;                   // 行业序号（从 1 起），写 tdxhy.cfg 用
         internal ulong Seed;
         internal double Base, Beta, Sigma, Turn;
-        public double Tick { get { return Decimals == 3 ? 0.001 : 0.01; } }
+        public double Tick { get { return Decimals == 4 ? 0.0001 : Decimals == 3 ? 0.001 : 0.01; } }
         public bool IsA { get { return Kind == Kind.Stock; } }
     }
 
@@ -78,7 +78,15 @@ namespace StandIn
             "E|sh510300|沪深300ETF|3.9|", "E|sh510500|中证500ETF|5.8|", "E|sz159915|创业板ETF|2.1|", "E|sh588000|科创50ETF|0.95|",
             "E|sh512480|半导体ETF|1.1|电子", "E|sh512880|证券ETF|0.95|非银金融", "E|sh512800|银行ETF|1.2|银行",
             "E|sh512010|医药ETF|0.45|医药生物", "E|sz159928|消费ETF|0.85|食品饮料", "E|sh512660|军工ETF|1.05|国防军工",
-            "F|nf_RB0|螺纹钢连续|3500|SHFE", "F|nf_AU0|黄金连续|560|SHFE",
+            // 期货、外汇：代码|名称|基准|交易所|日波动（默认 0.011）|小数位（默认 2）。外盘期货、外汇也按期货算（量以手计，无涨跌停）
+            "F|nf_RB0|螺纹钢连续|3500|SHFE", "F|nf_AU0|黄金连续|560|SHFE", "F|nf_AG0|白银连续|7800|SHFE|0.016", "F|nf_CU0|沪铜连续|76000|SHFE",
+            "F|nf_I0|铁矿石连续|780|DCE|0.016", "F|nf_SC0|原油连续|540|INE|0.018", "F|nf_M0|豆粕连续|2950|DCE", "F|nf_MA0|甲醇连续|2450|CZCE|0.013",
+            "F|nf_EG0|乙二醇连续|4450|DCE", "F|nf_TA0|PTA连续|4900|CZCE|0.012", "F|nf_IF0|沪深300指数期货连续|3850|CFFEX|0.012",
+            "F|nf_IC0|中证500指数期货连续|5700|CFFEX|0.015",
+            "F|hf_GC|纽约黄金|2400|COMEX", "F|hf_SI|纽约白银|29|COMEX|0.018|3", "F|hf_CL|纽约原油|78|NYMEX|0.02", "F|hf_ES|标普500指数期货|5500|CME|0.009",
+            "F|hf_NQ|纳斯达克指数期货|19500|CME|0.012", "F|hf_YM|道琼斯指数期货|40000|CBOT|0.008",
+            "F|fx_susdcny|美元人民币|7.18|FX|0.002|4", "F|fx_seurusd|欧元美元|1.09|FX|0.004|4", "F|fx_susdjpy|美元日元|150|FX|0.005|3",
+            "F|fx_sgbpusd|英镑美元|1.27|FX|0.004|4",
             "U|AAPL|苹果|190|NASDAQ", "U|MSFT|微软|410|NASDAQ", "U|NVDA|英伟达|120|NASDAQ", "U|TSLA|特斯拉|230|NASDAQ",
             "U|AMZN|亚马逊|180|NASDAQ", "U|GOOGL|谷歌A|165|NASDAQ", "U|META|Meta Platforms|500|NASDAQ", "U|AMD|超威半导体|150|NASDAQ",
             "U|NFLX|奈飞|620|NASDAQ", "U|BABA|阿里巴巴|85|NYSE", "U|PDD|拼多多|130|NASDAQ", "U|JD|京东|32|NASDAQ",
@@ -168,7 +176,11 @@ namespace StandIn
                         s.Beta = 1; s.Sigma = 0.004; s.Decimals = 3; s.LimitPct = 0.10; s.FloatShares = 2e10 * (0.3 + r.U()); s.Turn = 0.03;
                         if (p.Length > 4 && p[4].Length > 0) { s.Industry = p[4]; s.IndustryNo = Array.IndexOf(Industries, p[4]) + 1; }
                         break;
-                    case Kind.Futures: s.Beta = 0.3; s.Sigma = 0.011; s.FloatShares = 2e6; s.Turn = 0.6; break;
+                    case Kind.Futures:
+                        s.Sigma = p.Length > 5 ? double.Parse(p[5], System.Globalization.CultureInfo.InvariantCulture) : 0.011;
+                        s.Beta = 0.3 * s.Sigma / 0.011; s.FloatShares = 2e6; s.Turn = 0.6;
+                        if (p.Length > 6) s.Decimals = int.Parse(p[6]);
+                        break;
                     default: s.Beta = 0.8 + 0.6 * r.U(); s.Sigma = 0.015 + 0.015 * r.U(); s.FloatShares = 3e11 / s.Base * (0.2 + r.U()); s.Turn = 0.008 + 0.01 * r.U(); break;
                 }
                 s.FloatShares = Math.Round(s.FloatShares / 100) * 100;
