@@ -156,9 +156,10 @@ namespace ChanAlert.Data
                 string[] f = payload.Split(',');
                 if (f.Length <= 14) continue;
                 double volume, openInterest;
-                if (!double.TryParse(f[13], NumberStyles.Any, CultureInfo.InvariantCulture, out volume))
+                bool cf = MarketData.Num(f[0]) > 0;   // 中金所的排法：4 成交量、6 持仓量；其余 13 持仓量、14 成交量
+                if (!double.TryParse(f[cf ? 4 : 14], NumberStyles.Any, CultureInfo.InvariantCulture, out volume))
                     volume = 0;
-                if (!double.TryParse(f[14], NumberStyles.Any, CultureInfo.InvariantCulture, out openInterest))
+                if (!double.TryParse(f[cf ? 6 : 13], NumberStyles.Any, CultureInfo.InvariantCulture, out openInterest))
                     openInterest = 0;
                 if (openInterest <= 0 && volume <= 0) continue;
                 Pick p;

@@ -36,7 +36,7 @@ namespace ChanAlert.Data
         /// <summary>
         /// 一批行情（A 股、国内期货 nf_、外盘期货 hf_、外汇 fx_），按规范代码放进 into。字段位置：
         ///   A 股：名称,今开,昨收,现价,高,低,买,卖,量(股),额,买一量(股),买一价,...,30 日期,31 时间
-        ///   nf_ ：名称,时间,开,高,低,昨收,买,卖,现价,结算,昨结算,买量,卖量,持仓,量,交易所,品种,日期（中金所合约前几位是 开,高,低,现价,量,额）
+        ///   nf_ ：名称,时间,开,高,低,昨收,买,卖,现价,结算,昨结算,买量,卖量,持仓,量,交易所,品种,日期（中金所合约是 开,高,低,现价,量,额,…,13 昨收,…,最后 名称）
         ///   hf_ ：现价,,买,卖,高,低,时间,昨收,开,持仓,买量,卖量,日期,名称
         ///   fx_ ：时间,买,卖,昨收,点差,开,高,低,现价,名称,...,17 日期
         /// </summary>
@@ -61,6 +61,7 @@ namespace ChanAlert.Data
                 else if (mc.StartsWith("nf_") && f.Length > 5)
                 {
                     q.Open = N(f, 0); q.High = N(f, 1); q.Low = N(f, 2); q.Price = N(f, 3); q.Volume = N(f, 4); q.Amount = N(f, 5);
+                    q.PreClose = N(f, 13); q.Name = f[f.Length - 1];
                 }
                 else if (mc.StartsWith("hf_") && f.Length > 13)
                 {
