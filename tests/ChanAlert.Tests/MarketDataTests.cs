@@ -65,6 +65,22 @@ namespace ChanAlert.Tests
             Assert.Equal("gb_aapl", q["AAPL"].MarketCode);
         }
 
+        [Fact]
+        public void ForeignFuturesAndForexGetQuotesAndDailyBars()
+        {
+            foreach (var code in new[] { "hf_GC", "fx_susdcny" })
+            {
+                var want = Market.Shared.Daily(code);
+                var q = MarketData.GetQuote(code);
+                Assert.True(q.Valid);
+                Assert.Equal(Market.Shared.Find(code).Name, q.Name);
+                Assert.Equal(want[want.Count - 2].Close, q.PreClose, 4);
+                var day = MarketData.GetKline(code, Period.Day, 200);
+                Assert.Equal(200, day.Count);
+                Assert.Equal(want[want.Count - 2].Close, day[day.Count - 2].Close, 4);
+            }
+        }
+
         [Theory]
         [InlineData("600000", "sh600000")]
         [InlineData("SZ000001", "sz000001")]
