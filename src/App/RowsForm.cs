@@ -33,7 +33,6 @@ namespace ChanAlert.App
             List.GridLines = true;
             List.HideSelection = false;
             foreach (string c in cols) List.Columns.Add(c, 90);
-            Ui.DoubleBuffer(List);
             ListSort.Attach(List);
             Controls.Add(List);
             // 行在窗口显示后再填（Mono 下先填再显示，表头出不来）
