@@ -104,6 +104,19 @@ namespace ChanAlert.Tests
         }
 
         [Fact]
+        public void Market_overview_counts_limits_by_board()
+        {
+            Func<string, double, Tdx7709.Snap> snap = (code, px) => new Tdx7709.Snap { Code = code, PreClose = 10, Price = px, Amount = 1e8 };
+            var o = MainForm.Overview(new Dictionary<string, Tdx7709.Snap> {
+                { "a", snap("sh600000", 11) },      // 主板 +10%：涨停
+                { "b", snap("sz300750", 11) },      // 创业板 +10%：还没到 20% 的板
+                { "c", snap("sh688981", 12) },      // 科创板 +20%：涨停
+                { "d", snap("bj837092", 7) },       // 北交所 -30%：跌停
+                { "e", snap("sz000001", 10) } });
+            Assert.Equal(new[] { 3, 1, 1, 2, 1, 5 }, new[] { o.UpCount, o.DownCount, o.FlatCount, o.LimitUpCount, o.LimitDownCount, (int)Math.Round(o.TotalAmountYi) });
+        }
+
+        [Fact]
         public void Main_form_builds_its_tabs_with_the_scan_panel_locked()
         {
             using (var f = new MainForm())
