@@ -33,6 +33,7 @@ namespace StandIn
             ThsFeeds.Register();
             Pushes.Register();
             AiChat.Register();
+            FeedEndpoints.Register();
         }
 
         public static void Stop()
