@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Net;
 using System.Text;
 using System.Threading;
 using ChanAlert.Core;
@@ -20,24 +19,6 @@ namespace ChanAlert.App
         static DateTime _lastTry = DateTime.MinValue;
         static volatile bool _busy;
 
-        static string Server()
-        {
-            string s = null;
-            try { s = Environment.GetEnvironmentVariable("CHANALERT_SERVER"); } catch { }
-            return string.IsNullOrEmpty(s) ? "" : s.Trim().TrimEnd('/');
-        }
-
-        static string Get(string path)
-        {
-            string s = Server();
-            if (s.Length == 0) throw new InvalidOperationException("服务器未配置");
-            var req = (HttpWebRequest)WebRequest.Create(s + path);
-            req.Timeout = 8000; req.ReadWriteTimeout = 8000;
-            using (var resp = (HttpWebResponse)req.GetResponse())
-            using (var rd = new StreamReader(resp.GetResponseStream(), Encoding.UTF8))
-                return rd.ReadToEnd();
-        }
-
         static string CacheDir() { return Path.Combine(AppConfig.BaseDir(), "cloudhist"); }
         static string CachePath(string day) { return Path.Combine(CacheDir(), day + ".json"); }
 
@@ -45,11 +26,11 @@ namespace ChanAlert.App
         public static string GetDay(string day, out bool fromCloud)
         {
             fromCloud = false;
-            if (Server().Length > 0)
+            if (NetAuth.Server() != null)
             {
                 try
                 {
-                    string json = Get("/hist/day?date=" + Uri.EscapeDataString(day));
+                    string json = NetAuth.Call("hist/day?date=" + Uri.EscapeDataString(day), null, 8000);
                     if (!string.IsNullOrEmpty(json))
                     {
                         fromCloud = true;
@@ -70,10 +51,10 @@ namespace ChanAlert.App
         /// <summary>服务器上有记录的日期；服务器没配置或连不上给 null。</summary>
         public static List<string> FetchDates()
         {
-            if (Server().Length == 0) return null;
+            if (NetAuth.Server() == null) return null;
             try
             {
-                Js arr = Js.Parse(Get("/hist/dates"))["dates"];
+                Js arr = Js.Parse(NetAuth.Call("hist/dates", null, 8000))["dates"];
                 var list = new List<string>();
                 for (int i = 0; i < arr.Count; i++) list.Add(arr[i].AsString());
                 return list;
@@ -102,7 +83,7 @@ namespace ChanAlert.App
         public static void EnsureTodayAsync()
         {
             DateTime now = DateTime.Now;
-            if (_busy || Server().Length == 0) return;
+            if (_busy || NetAuth.Server() == null) return;
             if (now.DayOfWeek == DayOfWeek.Saturday || now.DayOfWeek == DayOfWeek.Sunday) return;
             if (now.TimeOfDay < new TimeSpan(9, 25, 0) || (now - _lastTry).TotalMinutes < 10) return;
             string day = now.ToString("yyyy-MM-dd"), p = CachePath(day);
