@@ -47,6 +47,29 @@ namespace ChanAlert.Tests
         }
 
         [Fact]
+        public void CheckupReportsTheMainForceFlow()
+        {
+            Checkup.Report rep = Checkup.Analyze("sh600519", "贵州茅台", null);
+            Assert.True(rep.HasFund, string.Join(";", rep.Notes));
+            Assert.Contains("超大单 " + FundFlow.Money(rep.SuperNet), Checkup.ToText(rep));
+        }
+
+        [Fact]
+        public void WatchPoolReplacesOneCategoryAndRefreshFillsItsRows()
+        {
+            LiveWatch.ResetFrom(WatchFrom.弱转强, new List<string> { "sh600519", "sz000001" }, new List<string> { "贵州茅台", "平安银行" });
+            LiveWatch.ResetFrom(WatchFrom.PT弱转强, new List<string> { "sh601398" }, null);
+            LiveWatch.ResetFrom(WatchFrom.弱转强, new List<string> { "sh600519" }, null);
+            Assert.Equal(2, LiveWatch.Count);
+            Assert.Null(LiveWatch.Get("sz000001"));
+            LiveWatch.Refresh();
+            LiveRow row = LiveWatch.Get("600519");
+            Assert.True(row.TickOk, row.Err);
+            Assert.True(row.Price > 0 && row.TickCount > 0);
+            Assert.Equal("贵州茅台", row.Name);
+        }
+
+        [Fact]
         public void FlowsAreKeyedByTheCallersCodesAndTheDayCacheCoversAFailedFetch()
         {
             string note;
