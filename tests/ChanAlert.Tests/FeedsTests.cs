@@ -13,7 +13,7 @@ using Xunit;
 namespace ChanAlert.Tests
 {
     [Collection("standin")]
-    public class FeedsTests
+    public partial class FeedsTests
     {
         readonly StandInFixture _fx;
         public FeedsTests(StandInFixture fx) { _fx = fx; }
@@ -23,6 +23,11 @@ namespace ChanAlert.Tests
             foreach (Control x in c.Controls) { yield return x; foreach (var y in All(x)) yield return y; }
         }
 
+        static void Pump(Func<bool> done)
+        {
+            for (var until = DateTime.Now.AddSeconds(30); DateTime.Now < until && !done();) { Application.DoEvents(); Thread.Sleep(20); }
+        }
+
         [Fact]
         public void FundFormShowsStockAndSectorRankings()
         {
@@ -30,7 +35,7 @@ namespace ChanAlert.Tests
             {
                 form.Show();
                 var lists = All(form).OfType<ListView>().ToList();
-                for (var until = DateTime.Now.AddSeconds(30); DateTime.Now < until && lists.Any(l => l.Items.Count == 0);) { Application.DoEvents(); Thread.Sleep(20); }
+                Pump(() => lists.All(l => l.Items.Count > 0));
                 Assert.Equal(4, lists.Count);
                 Assert.All(lists, l => Assert.Equal(25, l.Items.Count));
             }
@@ -93,16 +98,13 @@ namespace ChanAlert.Tests
         }
 
         [Fact]
-        public void TheWrittenTdxFolderIsFoundAndItsWatchListImported()
+        public void BlkLinesMapByTheirMarketDigitAndOthersStayUnresolved()
         {
-            string dir = TdxImport.FindTdxDirs(25).Single();
-            Assert.Equal(Path.GetFullPath(_fx.TdxDir), dir);
-            BlockInfo zxg = TdxImport.ListBlocks(dir)[0];
-            Assert.Equal("zxg", zxg.File);
-            var lines = File.ReadAllLines(zxg.FullPath).Where(l => l.Trim().Length > 0).ToList();
-            ImportResult r = TdxImport.ImportBlkFile(zxg.FullPath, "通达信 zxg", null);
-            Assert.Equal(lines.Count, r.Codes.Count);
-            Assert.Equal(lines.Select(l => (l[0] == '1' ? "sh" : l[0] == '2' ? "bj" : "sz") + l.Substring(1)), r.Codes);
+            string p = Path.Combine(_fx.Home, "mine.blk");
+            File.WriteAllText(p, "1600519\r\n0000001\r\n2830799\r\n7990001\r\n\r\n1600519\r\n");
+            ImportResult r = TdxImport.ImportBlkFile(p, "通达信 mine", null);
+            Assert.Equal(new[] { "sh600519", "sz000001", "bj830799" }, r.Codes);
+            Assert.Equal(new[] { "7990001" }, r.Unresolved);
         }
 
         [Fact]
