@@ -34,6 +34,7 @@ namespace StandIn
             KlineFeeds.Register();
             Pushes.Register();
             AiChat.Register();
+            FeedEndpoints.Register();
             OwnServer.Register();
         }
 
