@@ -526,10 +526,11 @@ namespace StandIn
                 var w = new double[sec.Count]; double sw = 0;
                 for (int j = 0; j < w.Length; j++) { w[j] = Math.Exp(1.2 * r.N()); sw += w[j]; }
                 int j2 = 0, used = 0;
+                bool up = b.Close >= b.Open;   // 阳线先冲高再回落到低点，之后的成交多是外盘（主动买）；阴线反过来
                 foreach (int ss in sec)
                 {
                     var t = b.Time.AddMinutes(-1).AddSeconds(ss);
-                    double p = j2 == 0 ? b.Open : j2 == w.Length - 1 ? b.Close : j2 == 1 ? b.High : j2 == 2 ? b.Low : Rnd(s, b.Low + (b.High - b.Low) * r.U());
+                    double p = j2 == 0 ? b.Open : j2 == w.Length - 1 ? b.Close : j2 == 1 ? (up ? b.High : b.Low) : j2 == 2 ? (up ? b.Low : b.High) : Rnd(s, b.Low + (b.High - b.Low) * r.U());
                     int v = j2 == w.Length - 1 ? lots - used : (int)(lots * w[j2] / sw);
                     used += v; j2++;
                     if (v <= 0) continue;
