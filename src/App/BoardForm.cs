@@ -104,7 +104,7 @@ namespace ChanAlert.App {
             return m;
         }
 
-        static readonly Dictionary<string, string> EtfMap = BuildEtfMap();
+        internal static readonly Dictionary<string, string> EtfMap = BuildEtfMap();
         static readonly Dictionary<string, string> GnEtfMap = BuildGnEtfMap();
 
         readonly AppConfig _cfg;

@@ -801,7 +801,7 @@ namespace ChanAlert.App
             UiKit.EscClose(this); UiKit.ClampToScreen(this);
             Init(st, cfg, force);
         }
-        public ChartForm(string code, string name, AppConfig cfg, Period? force)
+        public ChartForm(string code, string name, AppConfig cfg, Period? force = null)
         {
             UiKit.EscClose(this); UiKit.ClampToScreen(this);
             StockState st = new StockState();

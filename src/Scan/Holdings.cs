@@ -125,7 +125,7 @@ namespace ChanAlert.Scan
         }
 
         // 建议止损 = 成本价 × (1 - pct)。pct 单位 %，常用 3~5。
-        public static double SuggestStop(double cost, double pct)
+        public static double SuggestStop(double cost, double pct = 5)
         {
             if (cost <= 0) return 0;
             double s = cost * (1 - pct / 100.0);
