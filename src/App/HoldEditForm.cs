@@ -55,7 +55,7 @@ namespace ChanAlert.App
             _tbNote = Field("备注：", it == null ? "" : it.Note, ref y);
 
             _cbPush = new CheckBox();
-            _cbPush.Text = "波段提示推到手机（不勾 = 只在本机响铃、进流水）";
+            _cbPush.Text = "波段提示推到手机";
             _cbPush.Left = 112; _cbPush.Top = y; _cbPush.Width = 280; _cbPush.Height = 22;
             _cbPush.Checked = it == null || it.PushPhone;
             Controls.Add(_cbPush);
@@ -73,6 +73,7 @@ namespace ChanAlert.App
             AcceptButton = btnOk; CancelButton = btnCancel;
 
             var tt = new ToolTip();
+            tt.SetToolTip(_cbPush, "不勾 = 这只照旧波段提示、响铃、进流水，只是不推手机");
             tt.SetToolTip(btnSug, string.Format("止损 = 成本 × (1 - {0}%)，目标1 = 成本 × (1 + {1}%)，目标2 = 成本 × (1 + {2}%)",
                 _cfg.StopLossPct, _cfg.Target1Pct, _cfg.Target2Pct));
         }
