@@ -34,6 +34,7 @@ namespace StandIn
             Pushes.Register();
             AiChat.Register();
             OwnServer.Register();
+            EmComboEndpoints.Register();
         }
 
         public static void Stop()
