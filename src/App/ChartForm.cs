@@ -769,12 +769,12 @@ namespace ChanAlert.App
 
         protected override void Dispose(bool disposing)
         {
+            base.Dispose(disposing);
             if (disposing)
             {
                 try { if (_fToolBold != null) { _fToolBold.Dispose(); _fToolBold = null; } } catch { }
                 try { if (_fToolNorm != null) { _fToolNorm.Dispose(); _fToolNorm = null; } } catch { }
             }
-            base.Dispose(disposing);
         }
 
         private class FuncX
