@@ -86,7 +86,7 @@ namespace ChanAlert.App
             Cursor = Cursors.WaitCursor;
             new Thread(delegate()
             {
-                List<Row> rows = Load();
+                List<Row> rows = Fetch();
                 string summary = Run(rows);
                 Action ui = delegate
                 {
@@ -100,7 +100,7 @@ namespace ChanAlert.App
         }
 
         /// <summary>映射表里每个行业取第一只 ETF 的日线。</summary>
-        List<Row> Load()
+        List<Row> Fetch()
         {
             var rows = new List<Row>();
             foreach (KeyValuePair<string, string> kv in BoardForm.EtfMap)

@@ -132,6 +132,28 @@ namespace ChanAlert.Tests
         }
 
         [Fact]
+        public void HoldPanelKeepsTheOrderRowsAreDraggedInto()
+        {
+            Holdings.SetPath(Path.Combine(_fx.Home, "holdings.csv"));
+            Holdings.Save(new List<Holdings.Item> { new Holdings.Item { Code = "sh600036", Name = "招商银行", Cost = 40, Qty = 100 } });
+            var cfg = Cfg();
+            var panel = new HoldPanel(cfg, null);
+            using (Host(panel))
+            {
+                panel.OnEnter();
+                var lv = All<ListView>(panel).First();
+                Assert.Equal(new[] { "sh600519", "sz000001", "sh600036 *" }, lv.Items.Cast<ListViewItem>().Select(x => x.Text).ToArray());
+                // 把最后一行拖到第一行的上半截
+                var top = lv.PointToScreen(new System.Drawing.Point(10, lv.Items[0].Bounds.Top + 2));
+                typeof(Control).GetMethod("OnDragDrop", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                    .Invoke(lv, new object[] { new DragEventArgs(new DataObject(lv.Items[2]), 0, top.X, top.Y, DragDropEffects.Move, DragDropEffects.Move) });
+                Assert.Equal("sh600036,sh600519,sz000001", cfg.HoldOrder);
+                panel.Rebuild();
+                Assert.Equal("sh600036 *", lv.Items[0].Text);
+            }
+        }
+
+        [Fact]
         public void FilterBarSavesEachTickAndTellsWhichKindChanged()
         {
             var cfg = Cfg();
