@@ -179,5 +179,13 @@ namespace ChanAlert.App
             }
             return outs;
         }
+
+        // ── 持仓盯盘（BandPanel）：顶部勾选的周期，写法同 ShowPeriods ──
+        public string BandPeriods = "30,D";
+
+        // ── AI 辅助（AiClient：SettingsForm 里填，AiForm 的「问 AI」用） ──
+        public string AiBaseUrl = "";
+        public string AiKey = "";
+        public string AiModel = "";
     }
 }
