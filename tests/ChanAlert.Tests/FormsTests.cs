@@ -88,13 +88,16 @@ namespace ChanAlert.Tests
         }
 
         [Fact]
-        public void AiFormExplainsTheChartInWords()
+        public void CheckupFormScoresTheStock()
         {
-            using (var f = new AiForm("sh600519", "贵州茅台", Cfg(), Period.Day))
+            using (var f = new CheckupForm("sh600519", "贵州茅台", new List<WatchItem>(), Cfg()))
             {
                 f.Show();
-                var body = All<TextBox>(f).First(t => t.Multiline);
-                Assert.True(Pump(() => body.Text.Contains("持仓建议")), body.Text);
+                var lv = All<ListView>(f).First();
+                Assert.True(Pump(() => lv.Items.Count > 0), "体检没出来");
+                var total = lv.Items.Cast<ListViewItem>().First(x => x.Text == "总分");
+                Assert.EndsWith("/ 100", total.SubItems[1].Text);
+                Assert.Contains(lv.Items.Cast<ListViewItem>(), x => x.Text == "日线");
             }
         }
 
@@ -191,21 +194,6 @@ namespace ChanAlert.Tests
         }
 
         [Fact]
-        public void SettingsFormAppliesOnOk()
-        {
-            var cfg = Cfg();
-            using (var f = new SettingsForm(cfg))
-            {
-                f.Show();
-                All<NumericUpDown>(f).First().Value = 30;
-                All<CheckBox>(f).First().Checked = true;
-                Click(f, "确定");
-                Assert.Equal(30, cfg.QuoteRefreshSec);
-                Assert.True(cfg.Enable60);
-            }
-        }
-
-        [Fact]
         public void PushFormSavesTheChannelSettings()
         {
             var cfg = Cfg();
@@ -282,18 +270,6 @@ namespace ChanAlert.Tests
                 var last = lv.Items[9];
                 Assert.Equal(day.ToString("MM-dd"), last.Text);
                 Assert.Equal(StandIn.Market.Shared.LimitList(day, false).Count.ToString(), last.SubItems[1].Text);
-            }
-        }
-
-        [Fact]
-        public void FutuFormQueriesAUsStockFromTheFreeSource()
-        {
-            using (var f = new FutuForm(Cfg()))
-            {
-                f.Show();
-                Click(f, "查看");
-                var lv = All<ListView>(f).First();
-                Assert.True(Pump(() => lv.Items.Count > 0), "美股没查到");
             }
         }
 
