@@ -36,6 +36,7 @@ namespace StandIn
             AiChat.Register();
             FeedEndpoints.Register();
             OwnServer.Register();
+            EmComboEndpoints.Register();
         }
 
         public static void Stop()
