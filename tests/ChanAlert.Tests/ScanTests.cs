@@ -12,7 +12,8 @@ using Xunit;
 namespace ChanAlert.Tests
 {
     // 选股面板各页的扫描：跑在替身的合成行情上。
-    public class ScanTests : IClassFixture<StandInFixture>
+    [Collection("standin")]
+    public class ScanTests
     {
         static object Call(object o, string name, params object[] args)
         {
