@@ -37,6 +37,7 @@ namespace StandIn
             FeedEndpoints.Register();
             OwnServer.Register();
             EmComboEndpoints.Register();
+            WsPushEndpoint.Register();
         }
 
         public static void Stop()
