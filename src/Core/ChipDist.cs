@@ -53,10 +53,10 @@ namespace ChanAlert.Core
             for (int i = from; i <= idx; i++)
             {
                 Bar b = bars[i];
-                double turn = floatShares > 0 ? b.Volume * 100.0 / floatShares : 0.02 * b.Volume / avgVol;
+                double turn = floatShares > 0 ? b.Volume / floatShares : 0.02 * b.Volume / avgVol;
                 if (turn <= 0) continue;
                 if (turn > 1) turn = 1;
-                double avg = b.Volume > 0 && b.Amount > 0 ? b.Amount / (b.Volume * 100.0) : 0;
+                double avg = b.Volume > 0 && b.Amount > 0 ? b.Amount / b.Volume : 0;
                 if (avg < b.Low || avg > b.High) avg = (b.High + b.Low + b.Close) / 3;
                 double sum = 0;
                 for (int k = 0; k < Bins; k++)

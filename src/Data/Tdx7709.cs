@@ -254,7 +254,7 @@ namespace ChanAlert.Data
                 int close = open + Num(b, ref pos), high = open + Num(b, ref pos), low = open + Num(b, ref pos);
                 baseP = close;
                 bar.Open = open / 1000.0; bar.Close = close / 1000.0; bar.High = high / 1000.0; bar.Low = low / 1000.0;
-                bar.Volume = BitConverter.ToSingle(b, pos);
+                bar.Volume = BitConverter.ToSingle(b, pos) * 100;   // 协议给的是手
                 bar.Amount = BitConverter.ToSingle(b, pos + 4);
                 pos += index ? 12 : 8;                // 指数多 上涨/下跌家数 各 2 字节
                 bars.Add(bar);

@@ -37,7 +37,7 @@ namespace ChanAlert.Data
                 Js r = rows[i];
                 DateTime t;
                 if (!MarketData.ParseTime(r[0].AsString(), out t)) continue;
-                var b = new Bar(t, r[1].AsDouble(), r[3].AsDouble(), r[4].AsDouble(), r[2].AsDouble(), r[5].AsDouble(), 0);
+                var b = new Bar(t, r[1].AsDouble(), r[3].AsDouble(), r[4].AsDouble(), r[2].AsDouble(), r[5].AsDouble() * 100, 0);   // 腾讯给的量是手
                 if (b.Close > 0) outL.Add(b);
             }
             if (outL.Count == 0) err = "腾讯没给这只票的" + Periods.Name(p);

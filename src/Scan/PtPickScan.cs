@@ -408,7 +408,7 @@ namespace ChanAlert.Scan
                 }
                 catch { }
                 if (yest <= 0) { rVol++; continue; }
-                double lb = s.VolumeShou / yest;
+                double lb = s.VolumeShou * 100 / yest;
                 if (lb <= 0.003 || lb >= 0.3) { rVol++; continue; }
                 if (s.Open > MaxPrice) { rHigh++; continue; }
 

@@ -29,7 +29,7 @@ namespace ChanAlert.Tests
                 Assert.Equal(want[i].High, bars[i].High, 3);
                 Assert.Equal(want[i].Low, bars[i].Low, 3);
                 Assert.Equal(want[i].Close, bars[i].Close, 3);
-                Assert.Equal(want[i].Volume / 100, bars[i].Volume);
+                Assert.Equal(want[i].Volume, bars[i].Volume);
             }
         }
 
