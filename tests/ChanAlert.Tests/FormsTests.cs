@@ -8,6 +8,7 @@ using ChanAlert.App;
 using ChanAlert.Data;
 using ChanAlert.Scan;
 using Xunit;
+using static ChanAlert.Tests.WinUi;
 
 namespace ChanAlert.Tests
 {
@@ -24,44 +25,6 @@ namespace ChanAlert.Tests
             c.Items.Add(new WatchItem { Code = "sh600519", Name = "贵州茅台" });
             c.Items.Add(new WatchItem { Code = "sz000001", Name = "平安银行" });
             return c;
-        }
-
-        static bool Pump(Func<bool> done, int sec = 90)
-        {
-            var end = DateTime.Now.AddSeconds(sec);
-            while (!done() && DateTime.Now < end) { Application.DoEvents(); Thread.Sleep(20); }
-            return done();
-        }
-
-        static IEnumerable<T> All<T>(Control root) where T : Control
-        {
-            foreach (Control c in root.Controls)
-            {
-                if (c is T) yield return (T)c;
-                foreach (var x in All<T>(c)) yield return x;
-            }
-        }
-
-        static void Click(Control root, string text) { All<Button>(root).First(b => b.Text == text).PerformClick(); }
-
-        static void DoubleClick(ListView lv)
-        {
-            typeof(Control).GetMethod("OnDoubleClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
-                .Invoke(lv, new object[] { EventArgs.Empty });
-        }
-
-        /// <summary>下一个弹出的 T 窗口（模态也行）一出现就交给 act。</summary>
-        static void WhenOpen<T>(Action<T> act) where T : Form
-        {
-            var t = new System.Windows.Forms.Timer { Interval = 100 };
-            t.Tick += delegate
-            {
-                var f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible);
-                if (f == null) return;
-                t.Stop();
-                act(f);
-            };
-            t.Start();
         }
 
         static Form Host(Control c)

@@ -8,6 +8,7 @@ using ChanAlert.App;
 using ChanAlert.Core;
 using ChanAlert.Data;
 using Xunit;
+using static ChanAlert.Tests.WinUi;
 
 namespace ChanAlert.Tests
 {
@@ -16,18 +17,6 @@ namespace ChanAlert.Tests
     public class JoinTests
     {
         public JoinTests(StandInFixture fx) { }
-
-        static IEnumerable<Control> All(Control c)
-        {
-            foreach (Control x in c.Controls) { yield return x; foreach (var y in All(x)) yield return y; }
-        }
-
-        static void Pump(Func<bool> done, int sec = 60)
-        {
-            for (var until = DateTime.Now.AddSeconds(sec); DateTime.Now < until && !done();) { Application.DoEvents(); Thread.Sleep(20); }
-        }
-
-        static void Click(Form f, string text) { All(f).OfType<Button>().First(b => b.Text == text).PerformClick(); }
 
         /// <summary>显示 form、按下它上面的按钮，等弹出的结果表，返回各行各列的文字。</summary>
         static List<string[]> RowsOf(Form f, string button, string title)
