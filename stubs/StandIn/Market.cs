@@ -248,8 +248,8 @@ namespace StandIn
                     h = Rnd(s, Math.Max(o, c) * (1 + Math.Abs(r.N()) * (sg + 0.003) * 0.35));
                     l = Rnd(s, Math.Min(o, c) * (1 - Math.Abs(r.N()) * (sg + 0.003) * 0.35));
                 }
-                double mult = ev == EvSeal ? 1.8 : ev == EvBroken ? 2.6 : ev == EvOneWord ? 0.15 : ev == EvDown ? 1.5 : 0.6 + 1.2 * Math.Abs(ret) / (sg + (s.Kind == Kind.Index || s.Kind == Kind.Etf ? 0.008 : 0));
-                mult = Math.Min(mult, 4) * (0.7 + 0.6 * r.U());
+                double mult = ev == EvSeal ? 3.0 : ev == EvBroken ? 4.0 : ev == EvOneWord ? 0.15 : ev == EvDown ? 1.5 : 0.5 + 0.8 * Math.Abs(ret) / (sg + (s.Kind == Kind.Index || s.Kind == Kind.Etf ? 0.008 : 0));
+                mult = Math.Min(mult, 5) * (0.7 + 0.6 * r.U());   // 涨停、炸板那天放量到平时的 2~4 倍
                 double unit = Unit(s);
                 double vol = Math.Max(1, Math.Round(s.FloatShares * s.Turn * mult / unit)) * unit;
                 z.O[i] = o; z.H[i] = h; z.L[i] = l; z.C[i] = c; z.V[i] = vol; z.Ev[i] = ev;

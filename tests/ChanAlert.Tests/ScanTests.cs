@@ -114,6 +114,7 @@ namespace ChanAlert.Tests
         {
             var codes = LimitUpPool.Fetch(DateTime.MinValue, false).Items.Select(i => i.Code).ToList();
             var hits = StartupScan.Run(codes, null, null, new ChanPickScan.StopFlag());
+            Assert.NotEmpty(hits);
             Assert.All(hits, h => Assert.True(h.VolRatio >= StartupScan.VolMin && h.Amp >= StartupScan.AmpMin));
             StartupScan.SaveResult(hits);
             // 面板的「扫描失败」口径：这一轮没票、又从没出过票
