@@ -77,6 +77,7 @@ namespace ChanAlert.Tests
         {
             var res = WeakStrongScan.JudgeScan(2.0, true);
             Assert.True(res.PreAuction);
+            Assert.NotEmpty(res.All);
             Assert.All(res.All, h => Assert.True(h.YClosePct > -(ZtGene.LimitPct(h.Code) - 0.3)));
             Assert.True(res.Candidates >= res.All.Count + WeakStrongScan.LastYzDt);
         }
@@ -103,6 +104,7 @@ namespace ChanAlert.Tests
             var watch = new List<string> { "sh600519", "sz000001", "sh600036", "sz300750", "sh601318", "sz000858" };
             var res = ChanPickScan.Scan(ChanPickScan.ScopeWatch, "自选", watch, 60, true, true, true, false, true,
                 ChanEngine.XiaHongShuChan, new ChanPickScan.StopFlag(), null);
+            Assert.NotEmpty(res.Points);
             Assert.Equal(res.Points.Count(h => h.Kind == SignalKind.Buy1), res.B1);
             Assert.All(res.Points, h => Assert.InRange(h.BarsAgo, 0, 60));
             ChanPickScan.SortByEase(res.Points);
