@@ -26,6 +26,7 @@ namespace ChanAlert.App
         private List<BandAlert.Row> _rows = new List<BandAlert.Row>();
         private System.Windows.Forms.Timer _timer;
         private volatile bool _busy;
+        private string _msg;   // 句柄建好之前算完的那一轮的状态
         private readonly Font _fBold = new Font("Microsoft YaHei UI", 9f, FontStyle.Bold);
 
         public BandPanel(AppConfig cfg)
@@ -132,6 +133,7 @@ namespace ChanAlert.App
         {
             base.OnHandleCreated(e);
             FillList();   // 句柄建好之前算完的那一轮
+            if (_msg != null) _status.Text = _msg;
         }
 
         protected override void Dispose(bool disposing)
@@ -160,7 +162,7 @@ namespace ChanAlert.App
                 try
                 {
                     if (IsHandleCreated) BeginInvoke(new Action(() => { if (rows != null) { _rows = rows; FillList(); } _status.Text = msg; }));
-                    else if (rows != null) _rows = rows;
+                    else { if (rows != null) _rows = rows; _msg = msg; }
                 }
                 catch (Exception ex) { ErrLog.Note("BandPanel", ex); }
             }) { IsBackground = true, Name = "BandPanel" }.Start();

@@ -1,5 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
 using ChanAlert.App;
 using ChanAlert.Core;
 using ChanAlert.Data;
@@ -53,6 +55,22 @@ namespace ChanAlert.Tests
             Assert.Contains("持仓建议（日线）", pushed[0]);
             a.Scan();                                   // 又变回去：再推一条
             Assert.Equal(2, pushed.Count);
+        }
+
+        [Fact]
+        public void PanelKeepsTheStatusOfARoundFinishedBeforeItIsShown()
+        {
+            Alert(new List<string>());
+            var p = new BandPanel(new AppConfig { BandPeriods = "D,30" });
+            Label status = (Label)typeof(BandPanel).GetField("_status", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(p);
+            p.Start();                                  // 主窗口 OnLoad 就开算，这一页的句柄还没建
+            Assert.True(WinUi.Pump(() => !(bool)typeof(BandPanel).GetField("_busy", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(p)));
+            using (var f = new Form())
+            {
+                f.Controls.Add(p);
+                f.Show();
+                Assert.StartsWith("1 只持仓", status.Text);
+            }
         }
     }
 }
