@@ -60,7 +60,7 @@ namespace ChanAlert.App
             btnChart.Click += delegate { try { if (_row.Periods != null && _row.Periods.Count > 0) new ChartForm(_row.Code, _row.Name, _cfg, _row.Periods[0]).Show(this); else new ChartForm(_row.Code, _row.Name, _cfg, null).Show(this); } catch { } };
             actionBar.Controls.Add(btnChart);
             var btnClose = new Button();
-            btnClose.Text = "关闭"; btnClose.Width = 82; btnClose.Height = 30; btnClose.Top = 9; btnClose.Left = ClientSize.Width - 106;
+            btnClose.Text = "关闭"; btnClose.Width = 82; btnClose.Height = 30; btnClose.Top = 9; btnClose.Left = actionBar.Width - 106;
             btnClose.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             btnClose.DialogResult = DialogResult.Cancel;
             actionBar.Controls.Add(btnClose);
