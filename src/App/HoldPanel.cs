@@ -88,7 +88,7 @@ namespace ChanAlert.App
             _tt.SetToolTip(_btnRefresh,  "只刷新现价和浮动盈亏，不改变持仓内容");
 
             Label hint = new Label();
-            hint.Left = 546; hint.Top = 37; hint.Width = 560; hint.Height = 18; hint.AutoSize = false;
+            hint.Left = 730; hint.Top = 37; hint.Width = 560; hint.Height = 18; hint.AutoSize = false;
             hint.ForeColor = Color.FromArgb(150, 110, 60);
             hint.Anchor = AnchorStyles.Top | AnchorStyles.Left;
             hint.Text = "双击一行填成本/数量/止损/目标；填了成本才算浮盈、才会盯止损推手机。";
