@@ -34,6 +34,19 @@ namespace ChanAlert.Data
         /// <summary>只做这几个周期：1 分钟原样用、5/15/30/60 分钟由 1 分钟合成。日/周/月全不做。</summary>
         public bool Supports(Period p) { return p == Period.M1 || p == Period.M5 || p == Period.M15 || p == Period.M30 || p == Period.M60; }
 
+        internal static int PeriodMinutes(Period p)
+        {
+            switch (p)
+            {
+                case Period.M1: return 1;
+                case Period.M5: return 5;
+                case Period.M15: return 15;
+                case Period.M30: return 30;
+                case Period.M60: return 60;
+                default: return 5;    // 永不到达（Supports 已先挡住）
+            }
+        }
+
         public List<Bar> Fetch(string marketCode, Period p, int limit, out string err)
         {
             err = "";
@@ -81,7 +94,7 @@ namespace ChanAlert.Data
             { err = "同花顺分时给的是【上一个交易日的曲线】（最后一根 " + lastMin.ToString("HH:mm") + " 比现在还晚）—— 不采用，换下一条源"; return null; }
 
             // ---------------- 按目标周期合成 K 线 ----------------
-            int period = MarketData.Minutes(p);
+            int period = PeriodMinutes(p);
             List<Bar> bars;
             if (period <= 1) bars = TrimAfterClose(mins);
             else bars = Agglutinate(mins, period);
