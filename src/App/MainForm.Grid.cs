@@ -55,7 +55,7 @@ namespace ChanAlert.App
             _lv.Columns.Add("现价", 70, HorizontalAlignment.Right);
             _lv.Columns.Add("涨跌", 70, HorizontalAlignment.Right);
             _cols = AppConfig.ParsePeriods(_cfg.ShowPeriods);
-            foreach (Period p in _cols) _lv.Columns.Add(Periods.Name(p), p >= Period.Day ? 150 : 175);
+            foreach (Period p in _cols) _lv.Columns.Add(Periods.Name(p), !KlineQc.IsMinute(p) ? 150 : 175);
             if (_cfg.ShowResonance) _lv.Columns.Add("共振", 70);
             _pushCol = _lv.Columns.Count;
             _lv.Columns.Add("推手机", 60, HorizontalAlignment.Center);
@@ -84,7 +84,7 @@ namespace ChanAlert.App
                 {
                     ChanResult r;
                     Signal s = st.Results.TryGetValue(p, out r) ? LatestShown(r) : null;
-                    var cell = row.SubItems.Add(s == null ? "" : Signal.KindName(s.Kind) + "  " + s.Time.ToString(p >= Period.Day ? "MM-dd" : "MM-dd HH:mm") + "  @" + s.Price.ToString("F2"));
+                    var cell = row.SubItems.Add(s == null ? "" : Signal.KindName(s.Kind) + "  " + s.Time.ToString(!KlineQc.IsMinute(p) ? "MM-dd" : "MM-dd HH:mm") + "  @" + s.Price.ToString("F2"));
                     if (s != null && r.IsFresh(s, within))
                     {
                         cell.BackColor = Theme.FixBack(Signal.IsBuy(s.Kind) ? BuyBack : SellBack);
