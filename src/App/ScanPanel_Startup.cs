@@ -318,7 +318,7 @@ namespace ChanAlert.App
                         if (_btnSuStop != null) _btnSuStop.Enabled = false;
                         if (netFail)
                         {
-                            _lblSuStatus.Text = "【扫描失败】网络断了、或者这批任务没返回任何票 —— 磁盘缓存没有新内容。错误: " + (Data.MarketData.LastError == "" ? "未知" : Data.MarketData.LastError);
+                            _lblSuStatus.Text = "【扫描失败】网络断了、或者这批任务没返回任何票 —— 磁盘缓存没有新内容。错误: " + (StartupScan.LastErrorTail == "" ? "未知" : StartupScan.LastErrorTail);
                             SetTabTitle(_lvSu, "启动监控 (扫描失败)");
                             MessageBox.Show(this, "启动监控扫描失败 —— 网络断了、或者这批任务没返回任何票。\r\n已保留的交接信登记不会被当成「干净没票」。");
                             return;

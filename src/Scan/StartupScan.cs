@@ -45,6 +45,8 @@ namespace ChanAlert.Scan
 
         public const double VolMin = 2.0;
         public const double AmpMin = 8.0;
+        /// <summary>这一轮最近一次取 K 线失败的原因（扫描失败时界面上给看）。</summary>
+        public static string LastErrorTail = "";
 
         // 全市场次日涨停的基准概率; 站上平均成本那一档的回测概率
         public const double BaseRate = 6.83, AboveCostRate = 18.73;
@@ -76,6 +78,7 @@ namespace ChanAlert.Scan
         private static List<Hit> RunCore(List<string> codes, Action<string> log, Action<int, int> progress, ChanPickScan.StopFlag stop)
         {
             List<Hit> list = new List<Hit>();
+            LastErrorTail = "";
             if (codes == null || codes.Count == 0)
             {
                 try { codes = ZtHistory.AllCodes(); } catch { }
@@ -130,6 +133,7 @@ namespace ChanAlert.Scan
         {
             List<Bar> bars = null;
             try { bars = MarketData.GetKline(code, Period.Day, Periods.DefaultLimit(Period.Day)); } catch { }
+            if (bars == null && MarketData.LastError.Length > 0) LastErrorTail = MarketData.LastError;
             if (bars == null || bars.Count < 70) return null;
 
             int i = bars.Count - 1;            // 当天
@@ -258,11 +262,8 @@ namespace ChanAlert.Scan
             h.Tip = sb.ToString();
             return h;
         }
-    
-        /// <summary>结果文件：最近一次扫出票的那一轮（代码 / 名称 / 交易日 / 评分 / 次日涨停率）。</summary>
-        public static string ResultPath() { return System.IO.Path.Combine(ChanAlert.App.AppConfig.BaseDir(), "startup_result.tsv"); }
 
-        /// <summary>扫出了票就落盘，并记下「启动监控」跑通过；空结果不覆盖上一份。</summary>
+        /// <summary>扫出了票就落盘（startup_result.tsv：代码 / 名称 / 交易日 / 评分 / 次日涨停率），并记下「启动监控」跑通过；空结果不覆盖上一份。</summary>
         public static void SaveResult(List<Hit> hits)
         {
             if (hits == null || hits.Count == 0) return;
@@ -272,10 +273,10 @@ namespace ChanAlert.Scan
                 foreach (Hit h in hits)
                     sb.Append(h.Code).Append('\t').Append(h.Name).Append('\t').Append(h.Day.ToString("yyyy-MM-dd"))
                       .Append('\t').Append(h.Score).Append('\t').Append(h.HistRate.ToString("F1")).Append("\r\n");
-                System.IO.File.WriteAllText(ResultPath(), sb.ToString(), new UTF8Encoding(true));
+                System.IO.File.WriteAllText(System.IO.Path.Combine(ChanAlert.App.AppConfig.BaseDir(), "startup_result.tsv"), sb.ToString(), new UTF8Encoding(true));
                 IterSweepStatus.Record("启动监控");
             }
             catch (Exception ex) { ErrLog.Note("StartupScan.SaveResult", ex); }
         }
-}
+    }
 }
