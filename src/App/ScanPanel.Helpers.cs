@@ -508,7 +508,7 @@ namespace ChanAlert.App
             }) { IsBackground = true, Name = "CpSignalStats" }.Start();
         }
         private volatile bool _statsBusy;
-    
+
         private sealed partial class Ma108Job
         {
             internal sealed partial class Ma108Result
@@ -525,5 +525,5 @@ namespace ChanAlert.App
                 }
             }
         }
-}
+    }
 }
