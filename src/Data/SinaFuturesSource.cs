@@ -36,7 +36,7 @@ namespace ChanAlert.Data
                 string api = m > 0 ? "_" + m + "=/InnerFuturesNewService.getFewMinLine?symbol=" + sym + "&type=" + m
                                    : "=/InnerFuturesNewService.getDailyKLine?symbol=" + sym;
                 body = MarketData.HttpGet("https://stock2.finance.sina.com.cn/futures/api/jsonp.php/var%20_" + sym + api, "https://finance.sina.com.cn/");
-                bars = MarketData.ObjBars(Js.Parse(MarketData.JsonPart(body)), "d", "o", "h", "l", "c", "v", 1);
+                bars = MarketData.ObjBars(Js.Parse(MarketData.JsonPart(body)), "d", "o", "h", "l", "c", "v");
             }
             else if (mc.StartsWith("hf_"))
             {
@@ -44,12 +44,12 @@ namespace ChanAlert.Data
                 if (m > 0)
                 {
                     body = MarketData.HttpGet("https://gu.sina.cn/ft/api/jsonp.php/var%20_" + sym + "_" + m + "=/GlobalService.getMink?symbol=" + sym + "&type=" + m, "https://finance.sina.com.cn/");
-                    bars = MarketData.ObjBars(Js.Parse(MarketData.JsonPart(body)), "d", "o", "h", "l", "c", "v", 1);
+                    bars = MarketData.ObjBars(Js.Parse(MarketData.JsonPart(body)), "d", "o", "h", "l", "c", "v");
                 }
                 else
                 {
                     body = MarketData.HttpGet("https://stock2.finance.sina.com.cn/futures/api/jsonp.php/var%20_" + sym + "=/GlobalFuturesService.getGlobalFuturesDailyKLine?symbol=" + sym + "&source=web", "https://finance.sina.com.cn/");
-                    bars = MarketData.ObjBars(Js.Parse(MarketData.JsonPart(body)), "date", "open", "high", "low", "close", "volume", 1);
+                    bars = MarketData.ObjBars(Js.Parse(MarketData.JsonPart(body)), "date", "open", "high", "low", "close", "volume");
                 }
             }
             else if (mc.StartsWith("fx_"))
@@ -58,7 +58,7 @@ namespace ChanAlert.Data
                 if (m > 0)
                 {
                     body = MarketData.HttpGet(api + "_" + m + "=/NewForexService.getMinKline?symbol=" + mc + "&scale=" + m + "&datalen=" + limit, "https://finance.sina.com.cn/");
-                    bars = MarketData.ObjBars(Js.Parse(MarketData.JsonPart(body)), "d", "o", "h", "l", "c", "v", 1);
+                    bars = MarketData.ObjBars(Js.Parse(MarketData.JsonPart(body)), "d", "o", "h", "l", "c", "v");
                 }
                 else
                 {

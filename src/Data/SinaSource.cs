@@ -27,7 +27,7 @@ namespace ChanAlert.Data
             string url = "https://money.finance.sina.com.cn/quotes_service/api/json_v2.php/CN_MarketData.getKLineData?symbol=" + mc
                        + "&scale=" + (m > 0 ? m : 240) + "&ma=no&datalen=" + n;
             string body = MarketData.HttpGet(url, "https://finance.sina.com.cn/");
-            var bars = MarketData.ObjBars(Js.Parse(MarketData.JsonPart(body)), "day", "open", "high", "low", "close", "volume", 100);
+            var bars = MarketData.ObjBars(Js.Parse(MarketData.JsonPart(body)), "day", "open", "high", "low", "close", "volume");
             if (p == Period.Week) bars = Aggregate.ToWeekly(bars);
             if (bars.Count == 0) err = "新浪没给这只票的" + Periods.Name(p);
             return Aggregate.Tail(bars, limit);

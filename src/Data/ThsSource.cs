@@ -44,7 +44,7 @@ namespace ChanAlert.Data
                 DateTime t;
                 if (f.Length < 7 || !MarketData.ParseTime(f[0], out t)) continue;
                 var b = new Bar(t, MarketData.Num(f[1]), MarketData.Num(f[2]), MarketData.Num(f[3]), MarketData.Num(f[4]),
-                                MarketData.Num(f[5]) / 100, MarketData.Num(f[6]));
+                                MarketData.Num(f[5]), MarketData.Num(f[6]));
                 if (b.Close > 0) outL.Add(b);
             }
             if (outL.Count == 0) { err = "同花顺没给这只票的日线"; return null; }

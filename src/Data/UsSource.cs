@@ -23,7 +23,7 @@ namespace ChanAlert.Data
             int m = MarketData.Minutes(p);
             string api = m > 0 ? "_" + m + "=/US_MinKService.getMinK?symbol=" + tk + "&type=" + m : "=/US_MinKService.getDailyK?symbol=" + tk;
             string body = MarketData.HttpGet("https://stock.finance.sina.com.cn/usstock/api/jsonp_v2.php/var%20_" + tk + api, "https://finance.sina.com.cn/");
-            var bars = MarketData.ObjBars(Js.Parse(MarketData.JsonPart(body)), "d", "o", "h", "l", "c", "v", 1);
+            var bars = MarketData.ObjBars(Js.Parse(MarketData.JsonPart(body)), "d", "o", "h", "l", "c", "v");
             if (p == Period.Week) bars = Aggregate.ToWeekly(bars);
             if (bars.Count == 0) err = "新浪没给 " + tk + " 的" + Periods.Name(p);
             return Aggregate.Tail(bars, limit);
