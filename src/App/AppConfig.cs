@@ -110,6 +110,7 @@ namespace ChanAlert.App
 
         public void Save()
         {
+            lock (this)   // 监控线程（补名称）和界面线程都会存，同一个 .tmp 不能同时写
             try
             {
                 string p = FilePath();
