@@ -155,14 +155,14 @@ namespace ChanAlert.App
                     rows = Alert.Scan();
                     msg = rows.Count == 0 ? "持仓为空（在【持仓】里添加买过的票）" : rows.Count + " 只持仓 · " + DateTime.Now.ToString("HH:mm:ss");
                 }
-                catch (Exception ex) { ErrLog.Note("BandPanel", ex); msg = "计算出错: " + ex.Message; }
+                catch (Exception ex) { ErrLog.Note("BandPanel.RefreshNow", ex); msg = "计算出错: " + ex.Message; }
                 finally { _busy = false; }
                 try
                 {
                     if (IsHandleCreated) BeginInvoke(new Action(() => { if (rows != null) { _rows = rows; FillList(); } _status.Text = msg; }));
                     else if (rows != null) _rows = rows;
                 }
-                catch (Exception ex) { ErrLog.Note("BandPanel", ex); }
+                catch (Exception ex) { ErrLog.Note("BandPanel.RefreshNow", ex); }
             }) { IsBackground = true, Name = "BandPanel" }.Start();
         }
 
