@@ -96,6 +96,7 @@ namespace ChanAlert.App
             ThreadPool.QueueUserWorkItem(delegate
             {
                 try { bool fc; GetDay(day, out fc); }
+                catch (Exception ex) { ErrLog.Note("HistClient.EnsureTodayAsync", ex); }   // 线程池里漏出去的异常会结束整个程序
                 finally { _busy = false; }
             });
         }
