@@ -464,37 +464,7 @@ namespace ChanAlert.App
             if (_dipStop == null) _dipStop = new ChanAlert.Scan.ChanDipScan.StopFlag();
             var stopRef = _dipStop;
             stopRef.Stopped = false;
-            PostDip("开始扫描（全市场主板 → 日线形态 → 5 分钟中枢，4 路并发拉日线）  约 1~3 分钟，扫完会存盘 —— 今天再开软件直接载入，不用重扫 ...");
-            var th = new System.Threading.Thread(delegate()
-            {
-                try
-                {
-                    var hits = ChanDipScan.Run(PostDip, null, stopRef);
-                    _dipAll = hits;
-                    SafeMutate(delegate { FillChanDip(hits); });
-                    // 扫一次管一天：按日期存盘（当天关软件再开会自动载入）
-                    try { ChanDipScan.SaveDay(hits, DateTime.Today); }
-                    catch (Exception exSave) { ErrLog.Note("ScanPanel.RunChanDipScan.SaveDay", exSave); }
-                    int ok = 0; for (int i = 0; i < hits.Count; i++) { if (hits[i].Ok) ok++; }
-                    string extra = "";
-                    if (hits.Count == 0) extra = "  → 今天没有符合条件的（不是 bug，过滤器就是挑剔；可以调阈值或换时段再扫）。";
-                    PostDip("扫描完成 —— 候选 " + hits.Count + " 只，其中【可低吸】" + ok + " 只。"
-                        + "  加入「我的低吸跟踪」前请先看下面那表里的「支撑/低吸价/状态」。" + extra);
-                }
-                catch (Exception ex) { ErrLog.Note("ScanPanel.RunChanDipScan", ex); PostDip("盘中低吸 扫描出错：" + ex.Message); }
-                finally
-                {
-                    try
-                    {
-                        if (InvokeRequired) BeginInvoke(new Action(delegate { if (_btnDipScan != null) _btnDipScan.Enabled = true; }));
-                        else { if (_btnDipScan != null) _btnDipScan.Enabled = true; }
-                    }
-                    catch { }
-                    _dipBusy = false;
-                }
-            });
-            th.IsBackground = true;
-            th.Start();
+            StartDipScan(stopRef);   // 扫完存盘、记历史，【可低吸】的自动进跟踪表
         }
 
         void FillChanDip(List<ChanAlert.Scan.ChanDipScan.Hit> hits)

@@ -91,11 +91,21 @@ namespace ChanAlert.Tests
         }
 
         [Fact]
-        public void ChanDipScanGivesSupportStopAndTarget()
+        public void ChanDipScanGivesSupportStopAndTargetKeepsTheDayAndTracksWhatCanBeBought()
         {
-            var hits = ChanDipScan.Run(null, null, new ChanDipScan.StopFlag());
-            Assert.NotEmpty(hits);
-            Assert.All(hits.Where(h => h.Ok), h => Assert.True(h.StopPrice < h.Support && h.TargetPrice > h.Price));
+            using (var panel = new ScanPanel(new AppConfig(), null))
+            {
+                panel.GetType().GetField("_dipRescanOk", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(panel, true);
+                panel.CreateControl();
+                Call(panel, "RunChanDipScan");   // 「扫描低吸」按钮
+                Assert.True(WinUi.Pump(() => !Field<bool>(panel, "_dipBusy") && Field<List<ChanDipScan.Hit>>(panel, "_dipAll") != null, 120));
+                var hits = Field<List<ChanDipScan.Hit>>(panel, "_dipAll");
+                Assert.NotEmpty(hits);
+                Assert.All(hits.Where(h => h.Ok), h => Assert.True(h.StopPrice < h.Support && h.TargetPrice > h.Price));
+                Assert.True(ScanHistory.HasRows(DateTime.Now.ToString("yyyy-MM-dd"), "DIP"));   // 当天的扫描结果记进历史
+                var tracked = ChanDipScan.LoadWatch().Select(w => w.Code).ToList();
+                Assert.All(hits.Where(h => h.Ok), h => Assert.Contains(h.Code, tracked));
+            }
         }
 
         [Fact]
