@@ -225,7 +225,8 @@ namespace StandIn
             var items = list.Skip(off).Take(cnt).Select(b => Json.Obj(
                 "code", b.Code, "name", b.Name, "zxj", Math.Round(1000 * (1 + b.Zdf60 / 100), 2), "zdf", Math.Round(b.Zdf, 2),
                 "zdf5", Math.Round(b.Zdf5, 2), "zdf20", Math.Round(b.Zdf20, 2), "zdf60", Math.Round(b.Zdf60, 2),
-                "zjl5", Math.Round(b.Zjl5, 2), "huanshou", Math.Round(b.Huanshou, 2), "count", b.Count,
+                "zjl5", Math.Round(b.Zjl5, 2), "huanshou", Math.Round(b.Huanshou * 10000),   // 换手率以万分之一个百分点计（BoardForm 除以 10000）
+                "count", b.Count,
                 "lzg", new Json.Raw(Json.Obj("code", b.Lead.Sec.Code, "name", b.Lead.Sec.Name, "zxj", Math.Round(b.Lead.Price, 2), "zdf", Math.Round(b.Lead.ChangePct, 2)))));
             r.Json(Json.Obj("code", 0, "msg", "", "data", new Json.Raw(Json.Obj("rank_list", new Json.Raw(Json.Arr(items)), "offset", off, "total", list.Count))));
         }
