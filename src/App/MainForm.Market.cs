@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using ChanAlert.Core;
 using ChanAlert.Data;
+using ChanAlert.Scan;
 
 namespace ChanAlert.App
 {
@@ -46,8 +47,7 @@ namespace ChanAlert.App
                 if (pct > 0) o.UpCount++; else if (pct < 0) o.DownCount++; else o.FlatCount++;
                 if (pct >= 3) o.Up3Count++;
                 if (pct <= -3) o.Down3Count++;
-                // 涨跌停幅度：科创板 / 创业板 20%，北交所 30%，其余 10%
-                double lim = s.Code.StartsWith("bj") ? 0.3 : s.Code.StartsWith("sh68") || s.Code.StartsWith("sz30") ? 0.2 : 0.1;
+                double lim = ZtGene.LimitPct(s.Code) / 100.0;
                 if (s.Price >= Math.Round(s.PreClose * (1 + lim), 2) - 0.005) o.LimitUpCount++;
                 if (s.Price <= Math.Round(s.PreClose * (1 - lim), 2) + 0.005) o.LimitDownCount++;
                 o.TotalAmountYi += s.Amount / 1e8;
