@@ -23,7 +23,7 @@ namespace ChanAlert.Data
             if (Instrument.KindOf(mc) != MarketKind.AShare) { err = "东财K线只做沪深京"; return null; }
             int m = MarketData.Minutes(p);
             int klt = m > 0 ? m : p == Period.Week ? 102 : 101;
-            string url = "https://push2his.eastmoney.com/api/qt/stock/kline/get?secid=" + (mc.StartsWith("sh") ? "1." : "0.") + mc.Substring(2)
+            string url = "https://push2his.eastmoney.com/api/qt/stock/kline/get?secid=" + EmCode.Secid(mc)
                        + "&fields1=f1,f2,f3,f4,f5,f6&fields2=f51,f52,f53,f54,f55,f56,f57&klt=" + klt + "&fqt=1&end=20500101&lmt=" + limit;
             Js ks = Js.Parse(MarketData.HttpGet(url, "https://quote.eastmoney.com/"))["data"]["klines"];
             var outL = new List<Bar>();
