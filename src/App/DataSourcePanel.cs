@@ -43,7 +43,6 @@ namespace ChanAlert.App
             _hint.ForeColor = Color.FromArgb(60, 64, 72);
             _hint.Text = "双击一行可以【开 / 关】这个数据源。被关掉的源在取数时直接跳过，不会拖慢速度。\r\n"
                        + "取数顺序就是下面的排列顺序：前面拿不到才轮到后面（自动容灾）。";
-            Controls.Add(_hint);
 
             _lv = new ListView();
             _lv.Dock = DockStyle.Fill;
@@ -115,6 +114,7 @@ namespace ChanAlert.App
             Controls.Add(_lv);   // 中间
             Controls.Add(bar);   // _log 上方
             Controls.Add(_log);  // 最底
+            Controls.Add(_hint); // 最上
 
             Reload();
             Say("提示：7709 是直连协议（没有 WAF、不走 HTTP 节流），");
