@@ -357,6 +357,12 @@ namespace ChanAlert.App {
             string scopeTextl = scopeText;
             List<string> watchl = watch;
             ChanAlert.Scan.ChanPickScan.StopFlag stopRef = _cpStop;
+            if (dailyFullMarket) {   // 每日全市场：交给 ChanPickJob（记当日标记、推送、铺表、定实时池）
+                var job = new ChanPickJob { b1 = b1, b2 = b2, b3 = b3, bLei = bLei, bDiv = bDiv, within = within, scope = scope,
+                    scopeText = scopeText, watch = watch, stopRef = stopRef, owner = this, dailyFullMarket = true };
+                new System.Threading.Thread(job.Run) { IsBackground = true }.Start();
+                return;
+            }
 
             System.Threading.Thread th = new System.Threading.Thread(delegate() {
                 try {
@@ -392,7 +398,7 @@ namespace ChanAlert.App {
                                     var p = res.Points[ii];
                                     if (p == null || string.IsNullOrEmpty(p.Code)) continue;
                                     if (liveCp && TryProcessReactive(p, "CP_" + p.Kind + "_" + p.Code + "_" + p.SignalTime, "选股 " + p.KindText, dailyWatchSet.Contains(p.Code.Trim()))) continue;
-                                    if (dailyWatchSet.Contains(p.Code.Trim())) continue;
+                                    if (dailyFullMarket && dailyWatchSet.Contains(p.Code.Trim())) continue;
                                     PushChanPick(p);
                                 }
                                 UpdateReactiveHeight();

@@ -247,15 +247,15 @@ namespace ChanAlert.App {
                                 string s; float v;
                                 if (hi.Ok) {
                                     s = WeakPerf.FmtPct(hi.D1 * 100.0); v = (float)(hi.D1 * 100.0);
-                                    ((ListViewItem)job[0]).SubItems[17].Text = s; ((ListViewItem)job[0]).SubItems[17].Tag = v;
-                                    s = WeakPerf.FmtPct(hi.DClose * 100.0); v = (float)(hi.DClose * 100.0);
-                                    ((ListViewItem)job[0]).SubItems[18].Text = s; ((ListViewItem)job[0]).SubItems[18].Tag = v;
-                                    s = WeakPerf.FmtPct(hi.ToNow * 100.0); v = (float)(hi.ToNow * 100.0);
                                     ((ListViewItem)job[0]).SubItems[19].Text = s; ((ListViewItem)job[0]).SubItems[19].Tag = v;
+                                    s = WeakPerf.FmtPct(hi.DClose * 100.0); v = (float)(hi.DClose * 100.0);
+                                    ((ListViewItem)job[0]).SubItems[20].Text = s; ((ListViewItem)job[0]).SubItems[20].Tag = v;
+                                    s = WeakPerf.FmtPct(hi.ToNow * 100.0); v = (float)(hi.ToNow * 100.0);
+                                    ((ListViewItem)job[0]).SubItems[21].Text = s; ((ListViewItem)job[0]).SubItems[21].Tag = v;
                                 } else {
-                                    ((ListViewItem)job[0]).SubItems[17].Text = "—"; ((ListViewItem)job[0]).SubItems[17].Tag = 0f;
-                                    ((ListViewItem)job[0]).SubItems[18].Text = "—"; ((ListViewItem)job[0]).SubItems[18].Tag = 0f;
                                     ((ListViewItem)job[0]).SubItems[19].Text = "—"; ((ListViewItem)job[0]).SubItems[19].Tag = 0f;
+                                    ((ListViewItem)job[0]).SubItems[20].Text = "—"; ((ListViewItem)job[0]).SubItems[20].Tag = 0f;
+                                    ((ListViewItem)job[0]).SubItems[21].Text = "—"; ((ListViewItem)job[0]).SubItems[21].Tag = 0f;
                                 }
                             } catch { }
                         }

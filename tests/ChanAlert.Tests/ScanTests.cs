@@ -17,7 +17,7 @@ namespace ChanAlert.Tests
     {
         static object Call(object o, string name, params object[] args)
         {
-            return o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
+            return o.GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic).Single(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(o, args);
         }
         static T Field<T>(object o, string name)
         {
@@ -80,6 +80,47 @@ namespace ChanAlert.Tests
             Assert.NotEmpty(res.All);
             Assert.All(res.All, h => Assert.True(h.YClosePct > -(ZtGene.LimitPct(h.Code) - 0.3)));
             Assert.True(res.Candidates >= res.All.Count + WeakStrongScan.LastYzDt);
+        }
+
+        [Fact]
+        public void WeakStrongReplayPutsPerformanceUnderItsHeaders()
+        {
+            var d = DateTime.Today.AddDays(-7);
+            while (d.DayOfWeek == DayOfWeek.Saturday || d.DayOfWeek == DayOfWeek.Sunday) d = d.AddDays(-1);
+            string day = d.ToString("yyyy-MM-dd");
+            ScanHistory.SaveRows(day, "WS", new List<string[]> { new[] { "弱转强", "sh600000", "浦发银行", "10.00", "+1.00", "-", "10.10", "+1.00", "-3.00", "-1.00", "昨天跌", "-", "1板", "" } });
+            using (var panel = new ScanPanel(new AppConfig(), null))
+            {
+                Call(panel, "ShowWsHistory", day);   // 【历史回看】选中的那一天
+                var lv = Field<ListView>(panel, "_lvWs");
+                var it = lv.Items.Cast<ListViewItem>().Single();
+                Assert.True(WinUi.Pump(() => it.SubItems[21].Text.Length > 0, 60));
+                var hi = WeakPerf.HiSince("sh600000", d);
+                Assert.True(hi.Ok);
+                Assert.Equal("当日高%", lv.Columns[19].Text);
+                Assert.Equal(WeakPerf.FmtPct(hi.D1 * 100.0), it.SubItems[19].Text);
+                Assert.Equal(WeakPerf.FmtPct(hi.DClose * 100.0), it.SubItems[20].Text);
+                Assert.Equal(WeakPerf.FmtPct(hi.ToNow * 100.0), it.SubItems[21].Text);
+                Assert.Equal("", it.SubItems[17].Text);   // 换手 / 信号 不被占
+                Assert.Equal("", it.SubItems[18].Text);
+            }
+        }
+
+        [Fact]
+        public void DailyFullMarketChanPickPushesAndMarksItsDay()
+        {
+            var cfg = new AppConfig();
+            var pushes = new List<string>();
+            using (var panel = new ScanPanel(cfg, null))
+            {
+                panel.PushSink = (title, body) => { lock (pushes) pushes.Add(title + "\n" + body); };
+                panel.CreateControl();
+                Call(panel, "RunChanPickScan", true, true);   // 每日定时到点时 CheckSchedule 的那一调
+                Assert.True(WinUi.Pump(() => { lock (pushes) return pushes.Count > 0 && !Field<bool>(panel, "_cpBusy"); }, 180));
+                Assert.StartsWith("北辰投研 每日全市场缠论选股", pushes.Single());
+                Assert.True(Field<ListView>(panel, "_lvCp").Items.Count > 0);
+            }
+            Assert.Equal(DateTime.Now.ToString("yyyyMMdd"), AppConfig.Load().ChanPickDailyLastDay);   // 当天再开不会再跑
         }
 
         [Fact]
