@@ -398,7 +398,6 @@ namespace ChanAlert.App {
                                     var p = res.Points[ii];
                                     if (p == null || string.IsNullOrEmpty(p.Code)) continue;
                                     if (liveCp && TryProcessReactive(p, "CP_" + p.Kind + "_" + p.Code + "_" + p.SignalTime, "选股 " + p.KindText, dailyWatchSet.Contains(p.Code.Trim()))) continue;
-                                    if (dailyFullMarket && dailyWatchSet.Contains(p.Code.Trim())) continue;
                                     PushChanPick(p);
                                 }
                                 UpdateReactiveHeight();
