@@ -686,7 +686,7 @@ namespace ChanAlert.App
 
             private static void DrawLine(System.Drawing.Graphics g, double[] arr, int start, int total, FuncX fx, YMap map, System.Drawing.Color c, int plotW)
             {
-                if (arr == null || arr.Length < total) return;
+                if (arr == null || arr.Length < total || total - start < 2) return;
                 System.Drawing.PointF[] pts = new System.Drawing.PointF[total - start];
                 for (int i = start; i < total; i++) pts[i - start] = new System.Drawing.PointF(fx.X(i), map(arr[i]));
                 using (System.Drawing.Pen pen = new System.Drawing.Pen(c, 1.1f)) { g.DrawLines(pen, pts); }

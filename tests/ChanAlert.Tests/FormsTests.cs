@@ -47,6 +47,9 @@ namespace ChanAlert.Tests
                 Assert.Same(f.Bars, f.Result.Bars);
                 Assert.NotEmpty(f.Result.Bis);
                 Assert.NotEmpty(f.Result.Zss);
+                All<ToolStrip>(f).SelectMany(t => t.Items.OfType<ToolStripComboBox>()).First().Text = "1";   // 正敲 100 时先是 1 根
+                var panel = All(f).First(c => c.GetType().Name == "ChartPanel");
+                using (var bmp = new System.Drawing.Bitmap(panel.Width, panel.Height)) panel.DrawToBitmap(bmp, panel.ClientRectangle);
             }
         }
 
