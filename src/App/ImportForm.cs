@@ -73,7 +73,7 @@ namespace ChanAlert.App
             var btnNone = new Button { Text = "全不选", Left = 560, Top = 36, Width = 62, Height = 28 };
             btnNone.Click += delegate { for (int i = 0; i < _list.Items.Count; i++) _list.SetItemChecked(i, false); UpdatePickCount(); };
 
-            var btnManual = new Button { Text = "手动指定目录...", Left = 400, Top = 36, Width = 110, Height = 28 };
+            var btnManual = new Button { Text = "手动指定目录...", Left = 284, Top = 36, Width = 110, Height = 28 };
             btnManual.Visible = true;
             btnManual.Click += delegate { ManualPick(btnManual); };
 
@@ -246,7 +246,7 @@ namespace ChanAlert.App
                     BeginInvoke(new Action(delegate()
                     {
                         _searching = false;
-                        _items = found;
+                        _items.AddRange(found);
                         foreach (SourceItem si in found) _list.Items.Add(si.ToString(), false);
                         UpdatePickCount();
                         _status.Text = found.Count == 0
