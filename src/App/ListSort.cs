@@ -55,6 +55,7 @@ namespace ChanAlert.App
                 if (!_hooked.Contains(lv))
                 {
                     lv.ColumnClick += OnClick;
+                    lv.Disposed += OnDisposed;
                     _hooked.Add(lv);
                 }
                 // A sortable table can grow big and live-update; enable flicker-free double
@@ -72,6 +73,17 @@ namespace ChanAlert.App
                 }
             }
             catch (Exception ex) { Core.ErrLog.Note("ListSort.Attach", ex); }
+        }
+
+        private static void OnDisposed(object sender, EventArgs e)
+        {
+            ListView lv = sender as ListView;
+            if (lv == null) return;
+            lv.ColumnClick -= OnClick;
+            lv.Disposed -= OnDisposed;
+            _hooked.Remove(lv);
+            _map.Remove(lv);
+            _order.Remove(lv);
         }
 
         static void RememberColumns(ListView lv, St s)
@@ -330,7 +342,7 @@ namespace ChanAlert.App
                 key[i] = t == null ? "" : (t.ToString() ?? "");
             }
             int mode;
-            if (s == null || hdr == null || !s.Mode.TryGetValue(hdr, out mode))
+            if (s == null || hdr == null || !s.Mode.TryGetValue(hdr, out mode) || mode == 0)
             {
                 mode = CalcMode(hdr, txt, n);
                 if (s != null && hdr != null) s.Mode[hdr] = mode;
