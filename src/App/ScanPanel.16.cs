@@ -244,19 +244,22 @@ namespace ChanAlert.App {
                             lock (lk) { if (nidx >= jobs.Count) return; job = jobs[nidx]; nidx++; }
                             try {
                                 var hi = WeakPerf.HiSince((string)job[1], d);
-                                string s; float v;
-                                if (hi.Ok) {
-                                    s = WeakPerf.FmtPct(hi.D1 * 100.0); v = (float)(hi.D1 * 100.0);
-                                    ((ListViewItem)job[0]).SubItems[19].Text = s; ((ListViewItem)job[0]).SubItems[19].Tag = v;
-                                    s = WeakPerf.FmtPct(hi.DClose * 100.0); v = (float)(hi.DClose * 100.0);
-                                    ((ListViewItem)job[0]).SubItems[20].Text = s; ((ListViewItem)job[0]).SubItems[20].Tag = v;
-                                    s = WeakPerf.FmtPct(hi.ToNow * 100.0); v = (float)(hi.ToNow * 100.0);
-                                    ((ListViewItem)job[0]).SubItems[21].Text = s; ((ListViewItem)job[0]).SubItems[21].Tag = v;
-                                } else {
-                                    ((ListViewItem)job[0]).SubItems[19].Text = "—"; ((ListViewItem)job[0]).SubItems[19].Tag = 0f;
-                                    ((ListViewItem)job[0]).SubItems[20].Text = "—"; ((ListViewItem)job[0]).SubItems[20].Tag = 0f;
-                                    ((ListViewItem)job[0]).SubItems[21].Text = "—"; ((ListViewItem)job[0]).SubItems[21].Tag = 0f;
-                                }
+                                Action fill = delegate() {
+                                    string s; float v;
+                                    if (hi.Ok) {
+                                        s = WeakPerf.FmtPct(hi.D1 * 100.0); v = (float)(hi.D1 * 100.0);
+                                        ((ListViewItem)job[0]).SubItems[19].Text = s; ((ListViewItem)job[0]).SubItems[19].Tag = v;
+                                        s = WeakPerf.FmtPct(hi.DClose * 100.0); v = (float)(hi.DClose * 100.0);
+                                        ((ListViewItem)job[0]).SubItems[20].Text = s; ((ListViewItem)job[0]).SubItems[20].Tag = v;
+                                        s = WeakPerf.FmtPct(hi.ToNow * 100.0); v = (float)(hi.ToNow * 100.0);
+                                        ((ListViewItem)job[0]).SubItems[21].Text = s; ((ListViewItem)job[0]).SubItems[21].Tag = v;
+                                    } else {
+                                        ((ListViewItem)job[0]).SubItems[19].Text = "—"; ((ListViewItem)job[0]).SubItems[19].Tag = 0f;
+                                        ((ListViewItem)job[0]).SubItems[20].Text = "—"; ((ListViewItem)job[0]).SubItems[20].Tag = 0f;
+                                        ((ListViewItem)job[0]).SubItems[21].Text = "—"; ((ListViewItem)job[0]).SubItems[21].Tag = 0f;
+                                    }
+                                };
+                                if (InvokeRequired) BeginInvoke(fill); else fill();
                             } catch { }
                         }
                     }) { IsBackground = true }.Start();
@@ -469,7 +472,7 @@ namespace ChanAlert.App {
                     // 以【这趟实际有没有以盘前口径判定】为准
                     _wsPreAuction = res.PreAuction;
                     _lastWsHadHits = all != null && all.Count > 0;
-                    RefillWeakStrong();
+                    if (InvokeRequired) BeginInvoke(new Action(RefillWeakStrong)); else RefillWeakStrong();
                     foreach (var h in all) {
                         try {
                             if (h == null) continue;
@@ -491,7 +494,10 @@ namespace ChanAlert.App {
                         + "弱转强 " + hits + " 只；改判不动可跳池 " + WeakStrongScan.LastSkippedByHandover
                         + " 只；昨天弱且昨跌停 " + WeakStrongScan.LastYzDt + " 只（自动跳过）；其中带【昨天有B】小票 " + WeakStrongScan.LastYzDtWithB + " 只 —— 这 " + WeakStrongScan.LastYzDtWithB + " 只的「今天撤离」= 昨天高开撤出，当参考");
                 } catch (Exception ex) { PostWs("扫描失败: " + ex.Message); }
-                finally { if (_btnWsScan != null) _btnWsScan.Enabled = true; _wsBusy = false; }
+                finally {
+                    Action done = delegate() { if (_btnWsScan != null) _btnWsScan.Enabled = true; _wsBusy = false; };
+                    if (InvokeRequired) BeginInvoke(done); else done();
+                }
             }) { IsBackground = true }.Start();
         }
 
