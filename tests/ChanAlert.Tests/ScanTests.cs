@@ -179,6 +179,15 @@ namespace ChanAlert.Tests
         {
             var hits = PtPickScan.Run(null, null, new PtPickScan.StopFlag());
             Assert.All(hits, h => { Assert.True(h.Zt100 >= 2); Assert.InRange(h.ZtBarsAgo, 0, 6); });
+            string day = "2021-03-02";
+            ScanHistory.SaveRows(day, "PT", new List<string[]> { new[] { "sh600000", "浦发银行", "10.00", "+1.00", "120", "3", "80%", "+5.0", "02-24", "4", "3", "-", "-", "-", "10:05", "【PT量化弱转强】" } });
+            using (var panel = new ScanPanel(new AppConfig(), null))
+            {
+                Call(panel, "ShowPtHistory", day);   // 【历史回看】
+                var it = Field<ListView>(panel, "_lvPt").Items.Cast<ListViewItem>().Single();
+                Assert.Equal("【PT量化弱转强】", it.SubItems[17].Text);   // 说明
+                Assert.Equal("-", it.SubItems[15].Text);                 // 换手
+            }
         }
     }
 }
