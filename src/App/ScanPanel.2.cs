@@ -38,8 +38,8 @@ namespace ChanAlert.App
                     if (it.SubItems[8].Text != txt)
                     {
                         Ui.SetText(it.SubItems[8], txt);
-                        Ui.SetFore(it.SubItems[7], absAmt < 500 * 10000.0 ? Color.DimGray : (fl.MainNet > 0 ? BuyColor : SellColor));
-                        Ui.SetFont(it.SubItems[7], _fBoldHist);
+                        Ui.SetFore(it.SubItems[8], absAmt < 500 * 10000.0 ? Color.DimGray : (fl.MainNet > 0 ? BuyColor : SellColor));
+                        Ui.SetFont(it.SubItems[8], _fBoldHist);
                     }
 
                     var pk = FindPick(key);
