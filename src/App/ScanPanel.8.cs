@@ -476,10 +476,13 @@ namespace ChanAlert.App
             if (_bigDay != day)
             {
                 _bigDay = day;
-                _bigBuy.Clear();
-                _bigSell.Clear();
-                _bigLast.Clear();
-                lock (_bigLastAmt) _bigLastAmt.Clear();
+                lock (_bigLastAmt)
+                {
+                    _bigBuy.Clear();
+                    _bigSell.Clear();
+                    _bigLast.Clear();
+                    _bigLastAmt.Clear();
+                }
                 for (int z = 0; z < _bigCodes.Count; z++) BigOrderFeed.ResetDay(_bigCodes[z]);
                 _bigRound = 0;
             }
