@@ -222,9 +222,11 @@ namespace ChanAlert.Core
             }
 
             int[] pos = AlignPos[version - 1];
+            int last = pos.Length - 1;
             foreach (int r in pos)
                 foreach (int c in pos)
-                    if (!used[r][c]) PlaceAlign(module, used, r, c, size);
+                    if (!((r == pos[0] && c == pos[0]) || (r == pos[0] && c == pos[last]) || (r == pos[last] && c == pos[0])))
+                        PlaceAlign(module, used, r, c, size);
 
             module[size - 8][8] = true; used[size - 8][8] = true;
             ReserveFormat(used, size);
