@@ -103,7 +103,9 @@ namespace ChanAlert.Data {
                 DateTime stampedDate;
                 if (_dayStamp.TryGetValue(code, out stampedDate) && stampedDate != today) {
                     _lastSeq.Remove(code); _lastPage.Remove(code); _dayStamp.Remove(code);
+                    _dayBuy.Remove(code); _daySell.Remove(code);
                 }
+                _dayStamp[code] = today;
                 firstTime = !_lastSeq.ContainsKey(code);
                 prevSeq = firstTime ? -1L : _lastSeq[code];
                 lastP = _lastPage.ContainsKey(code) ? _lastPage[code] : -1;
@@ -137,7 +139,12 @@ namespace ChanAlert.Data {
 
             // 把本轮的页/Seq 游标存回去（给下一轮读），和当日累计一起放锁里
             lock (_sync) {
-                _lastPage[code] = curP;
+                long seenSeq; int seenPage;
+                if (_lastSeq.TryGetValue(code, out seenSeq)) {
+                    all.RemoveAll(x => x.Seq <= seenSeq);
+                    if (seenSeq > gotSeq) gotSeq = seenSeq;
+                }
+                if (!_lastPage.TryGetValue(code, out seenPage) || curP > seenPage) _lastPage[code] = curP;
                 _lastSeq[code] = gotSeq;
                 if (!updateTotals) return all;
                 // D15：累计当日主买/主卖成交额（按方向）给 LeadLagScorer 算「主力净买占比」。
