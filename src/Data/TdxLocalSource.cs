@@ -137,8 +137,8 @@ namespace ChanAlert.Data
             {
                 path = Path.Combine(baseDir, "lday", file + ".day");
                 if (!File.Exists(path)) { err = "通达信本地没有这个品种的日线（要在通达信里下载盘后数据）"; return outL; }
-                all = ReadDay(path, limit);
-                if (p == Period.Week) all = ToWeek(all);
+                all = ReadDay(path, p == Period.Week ? 0 : limit);
+                if (p == Period.Week) { all = ToWeek(all); if (limit > 0 && all.Count > limit) all.RemoveRange(0, all.Count - limit); }
                 if (all.Count == 0) err = "通达信日线文件读不出内容";
                 return all;
             }
@@ -175,8 +175,8 @@ namespace ChanAlert.Data
                 for (int i = 0; i < b.Length && b[i] >= 'A' && b[i] <= 'Z'; i++) letters += b[i];
                 if (letters.Length == 0) return false;
                 file = b;
-                if (IsIn(letters, Czce)) market = "cz";
-                else if (IsIn(letters, Dce)) market = "ds";
+                if (IsIn(letters, Dce)) market = "ds";
+                else if (IsIn(letters, Czce)) market = "cz";
                 else if (IsIn(letters, Shfe)) market = "sq";
                 else if (IsIn(letters, Cffex)) market = "zf";
                 else market = "ds";    // 其余默认归 ds 目录
@@ -332,7 +332,7 @@ namespace ChanAlert.Data
             Bar cur = null;
             foreach (var b in m5)
             {
-                int m = (b.Time.Hour * 60 + b.Time.Minute) / span;
+                int m = (b.Time.Hour * 60 + b.Time.Minute - 1) / span;
                 bool newSlot = cur == null
                     || b.Time.Date != cur.Time.Date
                     || m != SlotOf(cur, span);
@@ -355,7 +355,7 @@ namespace ChanAlert.Data
             if (cur != null) outL.Add(cur);
             return outL;
         }
-        static int SlotOf(Bar b, int span) { return (b.Time.Hour * 60 + b.Time.Minute) / span; }
+        static int SlotOf(Bar b, int span) { return (b.Time.Hour * 60 + b.Time.Minute - 1) / span; }
 
         // ── 日线 → 周线（按周一为一周） ──
         static List<Bar> ToWeek(List<Bar> day)

@@ -46,6 +46,10 @@ namespace ChanAlert.Tests
                 var tdx = MarketData.GetKline("sh600000", Period.Day, 200);
                 Assert.Equal("通达信本地", MarketData.LastSource);
                 Assert.Equal(want.First(b => b.Time == tdx.Last().Time).Close, tdx.Last().Close, 2);
+                Assert.Equal(30, MarketData.GetKline("sh600000", Period.Week, 30).Count);
+                var want30 = Market.Aggregate(Market.Shared.Minutes("sh600000", 5), Kind.Stock, 30);   // 5 分钟线记的是收尾时刻
+                Assert.All(MarketData.GetKline("sh600000", Period.M30, 16), b => Assert.Equal(want30.Single(w => w.Time == b.Time).High, b.High, 2));
+                Assert.NotNull(MarketData.GetKline("nf_EG0", Period.Day, 100));   // 乙二醇在大商所 ds
 
                 Off(MarketData.SourceNames().ToArray());
                 Assert.Null(MarketData.GetKline("sh600000", Period.Day, 200));
