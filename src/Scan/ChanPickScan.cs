@@ -134,7 +134,7 @@ namespace ChanAlert.Scan
                     }
                 }
                 catch { }
-                if (poolCap > 0 && src.Count > poolCap) src = src.GetRange(0, poolCap);
+                if (poolCap > 0 && src.Count > poolCap) { for (int i = poolCap; i < src.Count; i++) seen.Remove(src[i]); src = src.GetRange(0, poolCap); }
                 for (int i = 0; i < src.Count; i++) { pool.Add(src[i]); fromOf[src[i]] = "涨停过"; }
                 poolDesc = "近期涨停过的 " + src.Count + " 只";
             }
