@@ -274,7 +274,7 @@ namespace ChanAlert.Scan
                 if (isNew) { it.Code = code; it.Name = s["name"].AsString(); it.Price = s["latest"].AsDouble(); it.ChangePct = s["change_rate"].AsDouble(); it.Source = "同花顺"; b.Items.Add(it); }
                 it.BoardType = s["limit_up_type"].AsString();
                 string rt = s["reason_type"].AsString();
-                if (!string.IsNullOrEmpty(rt)) it.Concept = rt;
+                if (!string.IsNullOrEmpty(rt)) { it.Concept = rt; it.Reason = rt; }
                 int oe = s["open_num"].AsInt(); if (oe > it.OpenTimes) it.OpenTimes = oe;
                 double ov = s["order_volume"].AsDouble(); if (ov > it.SealVolume) it.SealVolume = ov;
                 double oa = s["order_amount"].AsDouble(); if (oa > it.SealAmount) it.SealAmount = oa;
