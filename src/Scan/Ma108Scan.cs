@@ -114,13 +114,15 @@ namespace ChanAlert.Scan
             for (int t = 0; t < threads; t++) { Thread th = new Thread(close); th.IsBackground = true; threadsList.Add(th); }
             for (int t = 0; t < threadsList.Count; t++) threadsList[t].Start();
             for (int t = 0; t < threadsList.Count; t++) { try { threadsList[t].Join(600000); } catch { } }
-            bag.Sort((a, b) => b.CrossTime.CompareTo(a.CrossTime));
+            List<Hit> result;
+            lock (lk) { result = new List<Hit>(bag); }
+            result.Sort((a, b) => b.CrossTime.CompareTo(a.CrossTime));
             if (log != null)
             {
                 double sec = (DateTime.Now - t0).TotalSeconds;
-                log("扫完 " + pool.Count + " 只（日线不足 " + tooShort + " / 取数失败 " + noData + "），命中 " + bag.Count + " 只，耗时 " + sec.ToString("F0") + " 秒");
+                log("扫完 " + pool.Count + " 只（日线不足 " + tooShort + " / 取数失败 " + noData + "），命中 " + result.Count + " 只，耗时 " + sec.ToString("F0") + " 秒");
             }
-            return bag;
+            return result;
         }
 
         public static Hit One(string code, List<Bar> bars, int crossWithin)
