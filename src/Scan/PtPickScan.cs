@@ -683,7 +683,7 @@ namespace ChanAlert.Scan
 
             if (worker.Pre.Count > MaxCodes)
             {
-                worker.Pre.Sort((x, y) => y.Nmc.CompareTo(x.Nmc));
+                worker.Pre.Sort((x, y) => y.CapYi.CompareTo(x.CapYi));
                 worker.Pre = worker.Pre.GetRange(0, MaxCodes);
             }
             MsPreFilter = (int)sw.ElapsedMilliseconds - MsMarket;
