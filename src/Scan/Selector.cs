@@ -702,7 +702,7 @@ namespace ChanAlert.Scan
                 // ---- 结构化字段 ----
                 p.HasTail = true;
                 p.TodayPct = changePct; p.ShrinkRatio = vr; p.BuyReasons = buyReasons;
-                double curPrice = p.Price > 0 ? p.Price : price;
+                double curPrice = price > 0 ? price : p.Price;
                 p.StopPrice = Math.Round(curPrice * (1 - StopLossPct / 100.0), 3);
                 p.Target1 = Math.Round(curPrice * (1 + Target1Pct / 100.0), 3);
                 p.Target2 = Math.Round(curPrice * (1 + Target2Pct / 100.0), 3);
