@@ -79,7 +79,7 @@ namespace ChanAlert.Scan
                 int idx = -1;
                 for (int i = 0; i < bars.Count; i++)
                     if (bars[i].Time.Date >= it.SigTime.Date) { idx = i; break; }
-                if (idx < 0) continue;
+                if (idx < 0) idx = bars.Count;   // 信号在最近一根 K 线之后
 
                 string key = it.Code + "|" + it.Period + "|" + (it.IsBuy ? "B" : "S");
                 Stat st;
@@ -95,7 +95,7 @@ namespace ChanAlert.Scan
                 if (it.SigTime > st.LastSignal) st.LastSignal = it.SigTime;
 
                 // 算不出结果的信号单独记数, 不进统计
-                if (bars[idx].Time.Date > lastDay) { st.Skipped++; continue; }
+                if (idx >= last) { st.Skipped++; continue; }
 
                 double ret = (bars[last].Close - it.Price) / it.Price * 100.0;
                 double sgn = it.IsBuy ? ret : -ret;
