@@ -267,6 +267,7 @@ namespace ChanAlert.Scan
         {
             if (board == null || board.Items == null || board.Items.Count == 0) return 0;
             if (board.Date == DateTime.MinValue) return 0;
+            EnsureLoaded();
             DateTime d = board.Date.Date;
             try
             {
@@ -514,6 +515,7 @@ namespace ChanAlert.Scan
         public static int MergeToday(List<ZtRecord> todayRecs)
         {
             if (todayRecs == null || todayRecs.Count == 0) return 0;
+            EnsureLoaded();
             int added = 0;
             lock (_lk)
             {

@@ -54,6 +54,12 @@ namespace ChanAlert.Tests
         [Fact]
         public void LianbanCandidatesComeFromTheLimitUpPool()
         {
+            foreach (var f in new[] { "_loaded", "_autoTried" })   // 刚开的程序还没读过涨停历史库
+                typeof(ZtHistory).GetField(f, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            var old = new LimitUpBoard { Date = DateTime.Today.AddDays(-400) };
+            old.Items.Add(new LimitUpItem { Code = "sh600000", Name = "浦发银行", Boards = 1 });
+            Assert.Equal(1, ZtHistory.Append(old));
+            Assert.Contains(old.Date.ToString("yyyy-MM-dd") + ",sh600000", System.IO.File.ReadAllText(ZtHistory.CachePath));
             LimitUpBoard board = LimitUpPool.Fetch(DateTime.MinValue, false);
             var p12 = Selector.PickLianban(board, 1, 40);
             var p23 = Selector.PickLianban(board, 2, 40);
