@@ -263,13 +263,15 @@ namespace ChanAlert.Scan
                         shortLast == DateTime.MinValue ? "?" : shortLast.ToString("MM-dd")));
             }
 
-            bag.Sort(delegate(Hit a, Hit b)
+            List<Hit> result;
+            lock (lk) result = new List<Hit>(bag);
+            result.Sort(delegate(Hit a, Hit b)
             {
                 // 距今越近越靠前；同一天按买点种类排
                 if (a.BarsAgo != b.BarsAgo) return a.BarsAgo.CompareTo(b.BarsAgo);
                 return ((int)a.Kind).CompareTo((int)b.Kind);
             });
-            return bag;
+            return result;
         }
 
         // ---------------- 选股页的一次扫描：命中 + 统计 + 提示 ----------------

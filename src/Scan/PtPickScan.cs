@@ -708,7 +708,7 @@ namespace ChanAlert.Scan
                 catch { }
             }
 
-            result = worker.Bag;
+            lock (worker.Lock) result = new List<Hit>(worker.Bag);
             result.Sort((a, b) => Math.Abs(a.SealRate - b.SealRate) > 0.01
                 ? b.SealRate.CompareTo(a.SealRate)
                 : b.Zt100.CompareTo(a.Zt100));

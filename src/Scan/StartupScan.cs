@@ -122,8 +122,8 @@ namespace ChanAlert.Scan
             foreach (Thread th in ths) { try { th.Join(30 * 60 * 1000); } catch { } }
             if (stop != null && stop.Stopped && log != null) log("已停止 · 扫到 " + done + "/" + codes.Count + " 只, 命中 " + bag.Count + " 只。");
 
-            bag.Sort(delegate (Hit a, Hit b) { return b.Score.CompareTo(a.Score); });
-            list = bag;
+            lock (lk) list = new List<Hit>(bag);
+            list.Sort(delegate (Hit a, Hit b) { return b.Score.CompareTo(a.Score); });
             if (log != null) log("完成 · 命中 " + list.Count + " 只。");
             return list;
         }

@@ -320,7 +320,7 @@ namespace ChanAlert.Scan
             for (int i = 0; i < wCap; i++) { var th = new Thread(ali); th.IsBackground = true; ths.Add(th); }
             for (int i = 0; i < ths.Count; i++) ths[i].Start();
             for (int i = 0; i < ths.Count; i++) { try { ths[i].Join(300000); } catch { } }
-            outp = bag;
+            lock (lk) outp = new List<Hit>(bag);
 
             if (log != null && bag.Count == 0 && PlaceholderSkipped > 0)
             {
