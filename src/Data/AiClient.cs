@@ -6,7 +6,7 @@ using System.Text;
 using ChanAlert.Core;
 namespace ChanAlert.Data {
     /// <summary>
-    /// AI 辅助（任务 P3-41）。
+    /// AI 辅助。
     ///
     /// 直接走 OpenAI 兼容接口（/chat/completions），豆包、智谱 GLM、DeepSeek、
     /// 通义千问、Moonshot、零一万物……都支持这套，所以只填「接口地址 + Key + 模型名」
@@ -82,7 +82,7 @@ namespace ChanAlert.Data {
         // ===== 底层 HTTP =====
         private static string Post(string url, string apiKey, string body, int timeoutSec)
         {
-            // 任务 P9-16：显式 TLS1.2（.NET 4.0/4.5 默认 TLS1.0，http 接口不受影响，
+            // 显式 TLS1.2（.NET 4.0/4.5 默认 TLS1.0，http 接口不受影响，
             // 现在大多数 AI 大模型接口都是 https 了）
             try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; } catch { }
             var req = (HttpWebRequest)WebRequest.Create(MarketData.Redirect(url));

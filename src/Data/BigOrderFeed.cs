@@ -38,7 +38,7 @@ namespace ChanAlert.Data {
         // 比按时间（HH:mm:ss）判更稳：同一秒可以有不止一单，按时间会把整秒漏掉。
         private static Dictionary<string, long> _lastSeq = new Dictionary<string, long>();
 
-        // ===== 当日累计主买/主卖成交额（任务 D15：用来算「主力净买占比」）=====
+        // ===== 当日累计主买/主卖成交额（用来算「主力净买占比」）=====
         // 按方向累计 FetchNew 返回的非中性大单的成交额；检测到日期换了就清零重新累计。
         // 同样用 _sync 锁。
         private static Dictionary<string, long> _dayBuy = new Dictionary<string, long>();
@@ -147,7 +147,7 @@ namespace ChanAlert.Data {
                 if (!_lastPage.TryGetValue(code, out seenPage) || curP > seenPage) _lastPage[code] = curP;
                 _lastSeq[code] = gotSeq;
                 if (!updateTotals) return all;
-                // D15：累计当日主买/主卖成交额（按方向）给 LeadLagScorer 算「主力净买占比」。
+                // 累计当日主买/主卖成交额（按方向）给 LeadLagScorer 算「主力净买占比」。
                 // 换日自动归零：_dayStamp 不是今天就清掉那只票之前的累计从新开始。
                 DateTime today2 = DateTime.Now.Date;
                 if (!_dayStamp.ContainsKey(code) || _dayStamp[code] != today2) {
