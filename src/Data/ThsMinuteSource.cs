@@ -184,11 +184,11 @@ namespace ChanAlert.Data
                 if (prev != DateTime.MinValue && t < prev) continue;    // 防乱序
                 prev = t;
 
-                double vl = 0, amount = 0, base64 = 0;
+                double vl = 0, amount = 0, avgPrice = 0;
                 if (f.Length > 2) double.TryParse(f[2], out vl);
-                if (f.Length > 3) double.TryParse(f[3], out base64);
+                if (f.Length > 3) double.TryParse(f[3], out avgPrice);
                 if (f.Length > 4) double.TryParse(f[4], out amount);
-                if (amount <= 0 && base64 > 0) amount = vl * base64;
+                if (amount <= 0 && avgPrice > 0) amount = vl * avgPrice;
 
                 Bar b = new Bar();
                 b.Time = t;
