@@ -138,7 +138,7 @@ namespace ChanAlert.Data
                 path = Path.Combine(baseDir, "lday", file + ".day");
                 if (!File.Exists(path)) { err = "通达信本地没有这个品种的日线（要在通达信里下载盘后数据）"; return outL; }
                 all = ReadDay(path, p == Period.Week ? 0 : limit);
-                if (p == Period.Week) { all = ToWeek(all); if (limit > 0 && all.Count > limit) all.RemoveRange(0, all.Count - limit); }
+                if (p == Period.Week) all = Aggregate.Tail(ToWeek(all), limit);
                 if (all.Count == 0) err = "通达信日线文件读不出内容";
                 return all;
             }
@@ -332,7 +332,7 @@ namespace ChanAlert.Data
             Bar cur = null;
             foreach (var b in m5)
             {
-                int m = (b.Time.Hour * 60 + b.Time.Minute - 1) / span;
+                int m = SlotOf(b, span);
                 bool newSlot = cur == null
                     || b.Time.Date != cur.Time.Date
                     || m != SlotOf(cur, span);
