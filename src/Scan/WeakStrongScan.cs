@@ -322,7 +322,7 @@ namespace ChanAlert.Scan
             for (int i = 0; i < ths.Count; i++) { try { ths[i].Join(300000); } catch { } }
             lock (lk) outp = new List<Hit>(bag);
 
-            if (log != null && bag.Count == 0 && PlaceholderSkipped > 0)
+            if (log != null && outp.Count == 0 && PlaceholderSkipped > 0)
             {
                 log("");
                 log("════ 为什么一个都没有 ════");
