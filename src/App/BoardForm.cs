@@ -259,7 +259,8 @@ namespace ChanAlert.App {
                 body = ChanAlert.Data.MarketData.HttpGet(url, "https://gu.qq.com/");
             } catch (Exception e) { err = "连接失败：" + e.Message; return null; }
             if (string.IsNullOrEmpty(body)) { err = "返回为空"; return null; }
-            Js root = Js.Parse(body);
+            Js root;
+            try { root = Js.Parse(body); } catch (Exception e) { err = "返回结构异常（不是 JSON）：" + e.Message; return null; }
             Js data = root["data"];
             Js list = data["rank_list"];
             if (list == null || !list.IsArr || list.Count == 0) { err = "返回结构异常（接口可能变了）"; return null; }

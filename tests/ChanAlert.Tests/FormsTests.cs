@@ -198,6 +198,18 @@ namespace ChanAlert.Tests
                 Assert.Contains(done, r => r.SubItems[1].Text.StartsWith("sh512880"));
                 Assert.All(done, r => Assert.EndsWith("%", r.SubItems[3].Text));
                 Assert.Equal(done.Count, rows.Count(r => !r.SubItems[8].Text.StartsWith("取不到")));
+
+                // 接口回了一张错误页（不是 JSON）：提示抓取失败，程序不倒，还能再点刷新
+                StandIn.Http.Route("errpage", "/", r => r.Text("<html>502 Bad Gateway</html>", "text/html"));
+                string baseUrl = Environment.GetEnvironmentVariable("CHANALERT_HTTP_BASE");
+                Environment.SetEnvironmentVariable("CHANALERT_HTTP_BASE", StandIn.Host.HttpBase + "/errpage");
+                try
+                {
+                    typeof(BoardForm).GetMethod("Reload", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(f, null);
+                    var info = All<Label>(f).First(l => l.Text.StartsWith("正在抓取"));
+                    Assert.True(Pump(() => info.Text.StartsWith("抓取失败：返回结构异常"), 30), info.Text);
+                }
+                finally { Environment.SetEnvironmentVariable("CHANALERT_HTTP_BASE", baseUrl); }
             }
         }
 
