@@ -164,6 +164,19 @@ namespace ChanAlert.App
                         added++;
                     }
                 }
+                if (ChanAlert.Data.TdxImport.IsThsDir(dir))
+                {
+                    foreach (string f in ChanAlert.Data.TdxImport.FindThsFiles(0, dir))
+                    {
+                        var si = new SourceItem();
+                        si.Kind = "THS";
+                        si.Path = f;
+                        si.Label = string.Format("[同花顺·手动] {0}      {1}", Shorten(f), Path.GetFileName(f));
+                        _items.Add(si);
+                        _list.Items.Add(si.Label, true);
+                        added++;
+                    }
+                }
             }
             catch (Exception ex)
             {

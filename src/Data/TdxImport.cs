@@ -48,11 +48,11 @@ namespace ChanAlert.Data
             return Search(IsTdxDir, env, KnownTdx, maxSeconds);
         }
 
-        /// <summary>本机同花顺的自选股文件（最多找 maxSeconds 秒）。</summary>
-        public static List<string> FindThsFiles(int maxSeconds)
+        /// <summary>本机同花顺的自选股文件（最多找 maxSeconds 秒）；给了 thsDir 就只看这个安装目录。</summary>
+        public static List<string> FindThsFiles(int maxSeconds, string thsDir = null)
         {
             var files = new List<string>();
-            foreach (string dir in Search(IsThsDir, null, KnownThs, maxSeconds))
+            foreach (string dir in thsDir != null ? new List<string> { thsDir } : Search(IsThsDir, null, KnownThs, maxSeconds))
             {
                 var dirs = new List<string> { dir };
                 try { dirs.AddRange(Directory.GetDirectories(dir)); } catch { }

@@ -169,6 +169,36 @@ namespace ChanAlert.Tests
                 Assert.All(f.Selected, w => Assert.NotEqual("", w.Name));
                 Assert.Equal(Path.GetFullPath(_fx.TdxDir), cfg.TdxDir);
             }
+
+            // 【手动指定目录...】选的是同花顺安装目录：它的自选股文件进列表并能导入
+            string ths = Path.Combine(_fx.Home, "ths");
+            Directory.CreateDirectory(Path.Combine(ths, "mo_1"));
+            File.WriteAllText(Path.Combine(ths, "hexin.exe"), "");
+            File.WriteAllText(Path.Combine(ths, "mo_1", "StockBlock.ini"), "[BLOCK_STOCK_CONTEXT]\r\nSELFSTOCK=17:600519,33:000001,\r\n");
+            using (var f = new ImportForm(new AppConfig()))
+            {
+                f.Show();
+                var list = (CheckedListBox)typeof(ImportForm).GetField("_list", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
+                Pump(() => list.Items.Count > 0);
+                var pick = new System.Windows.Forms.Timer { Interval = 100 };
+                pick.Tick += delegate
+                {
+                    foreach (Form d in Application.OpenForms.Cast<Form>().Where(x => x.Visible && x != f).ToList())
+                    {
+                        var owner = d.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance);
+                        if (owner != null && owner.GetValue(d) is FolderBrowserDialog) { ((FolderBrowserDialog)owner.GetValue(d)).SelectedPath = ths; d.DialogResult = DialogResult.OK; }
+                        else d.Close();   // 没读到时弹的「没有可导入的内容」
+                    }
+                };
+                pick.Start();
+                Click(f, "手动指定目录...");
+                pick.Stop();
+                int i = list.Items.Cast<object>().ToList().FindIndex(x => x.ToString().StartsWith("[同花顺·手动]"));
+                Assert.True(i >= 0 && list.GetItemChecked(i));
+                typeof(ImportForm).GetMethod("DoImport", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
+                Pump(() => f.DialogResult == DialogResult.OK);
+                Assert.Equal(new[] { "sh600519", "sz000001" }, f.Selected.Select(w => w.Code).ToArray());
+            }
         }
 
         [Fact]
