@@ -482,7 +482,7 @@ namespace ChanAlert.App {
                             var pr = LastQuoteDl.IfPresent(h);
                             if (pr == null) continue;
                             if (!string.IsNullOrEmpty(c))
-                                ScanHistory.AppendRow("WS", c + "\t" + EmCode.Num(c) + "\t王小明", "", "", HistRow(h, pr));
+                                ScanHistory.AppendRow("WS", c + "\t" + EmCode.Num(c) + "\t" + h.Name, "", "", HistRow(h, pr));
                         } catch { }
                     }
                     // 历史存档
