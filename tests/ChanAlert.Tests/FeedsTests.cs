@@ -185,8 +185,8 @@ namespace ChanAlert.Tests
                 {
                     foreach (Form d in Application.OpenForms.Cast<Form>().Where(x => x.Visible && x != f).ToList())
                     {
-                        var owner = d.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance);
-                        if (owner != null && owner.GetValue(d) is FolderBrowserDialog) { ((FolderBrowserDialog)owner.GetValue(d)).SelectedPath = ths; d.DialogResult = DialogResult.OK; }
+                        var dlg = d.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(d) as FolderBrowserDialog;
+                        if (dlg != null) { dlg.SelectedPath = ths; d.DialogResult = DialogResult.OK; }
                         else d.Close();   // 没读到时弹的「没有可导入的内容」
                     }
                 };
